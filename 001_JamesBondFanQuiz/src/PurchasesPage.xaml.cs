@@ -1,0 +1,146 @@
+using System.Collections.ObjectModel;
+using JamesBondFanQuiz.Models;
+using SQLite;
+using System.Linq;
+
+namespace JamesBondFanQuiz;
+
+[XamlCompilation(XamlCompilationOptions.Compile)]
+public partial class PurchasesPage : ContentPage
+{
+    HttpClient client = new HttpClient();
+
+    private readonly ObservableCollection<Purchase> purchases = [];
+    private ObservableCollection<Purchase> Purchases => purchases;
+
+    Purchase objPurchase = new Purchase();
+
+    public PurchasesPage()
+    {
+        InitializeComponent();
+
+        LstvPurchases.ItemsSource = Purchases;
+    }
+
+    protected override async void OnAppearing()
+    {
+        base.OnAppearing();
+
+        // A failed download still lists what was saved before.
+        await GetPurchases();
+
+        using (var db = new SQLiteConnection(MainPage.strDBCompletePath))
+        {
+            db.CreateTable<Purchase>();
+            var p = db.Query<Purchase>("select * from Purchase order by PurchaseDate desc");
+
+            if (p.Count() > 0)
+            {
+                // Cleared here so a page shown again does not list the same rows twice.
+                Purchases.Clear();
+
+                foreach (Purchase purchase in p)
+                {
+                    string strPP = purchase.ProductID.ToString();
+                    string strAdd2 = "";
+                    string strFilterCategory = "";
+
+                    // Take the last two characters of the product ID
+                    strPP = strPP[(strPP.Length - 2)..];
+
+                    // The ID suffix is treated as "_N" only for single-digit counts; a two-digit
+                    // suffix has no underscore here and falls through to the category or league
+                    // checks.
+                    if (strPP[..1] == "_")
+                    {
+                        // Drop the leading underscore
+                        strPP = strPP[1..];
+
+                        // Throws if the character after the underscore is not a digit.
+                        if (Convert.ToInt16(strPP) > 1)
+                            strAdd2 = "s";
+
+                        // Only a one-day freeze whose ID starts with "c" is excluded; every other
+                        // "_N" ID has its ProductID replaced with readable text, e.g. "_3" becomes
+                        // "3 streak freeze days".
+                        if (strPP == "1" && purchase.ProductID.ToString()[..1] == "c")
+                            strFilterCategory = strPP + " streak freeze day (sovereign exchange)";
+                        else
+                            purchase.ProductID = strPP + " streak freeze day" + strAdd2;
+                    }
+
+                    else if (purchase.ProductID.ToString().Split('_')[0] == "category")
+                        strFilterCategory = "Category Quiz Entry";
+
+                    else
+                        strFilterCategory = "League Entry";
+
+                    // Only rows that got no category are listed, so category and league entries
+                    // are skipped and only streak freezes are shown.
+                    if (strFilterCategory == "")
+                        purchases.Add(purchase);
+
+                }
+            }
+            else
+            {
+                // A placeholder row shows the note through the same item template.
+                Purchase objp = new Purchase();
+                objp.ProductID = "You have not made any purchases yet";
+                objp.PurchaseState = "";
+                purchases.Add(objp);
+            }
+        }
+    }
+
+    async Task GetPurchases()
+    {
+        try
+        {
+            string? content = await client.GetStringAsync(MainPage.strWebsite + "get-purchases.php?user=" + MainPage.objUser.SessionID);
+
+            List<string> values = content.Split(["<record>\r\n"], StringSplitOptions.None).ToList();
+
+            // A first record of exactly "0" leaves the local table as it is; any other reply
+            // replaces the whole table.
+            if (values[0] != "0")
+            {
+                using var db = new SQLiteConnection(MainPage.strDBCompletePath);
+                // Dropping and recreating the table means rows removed on the server also
+                // disappear locally.
+                db.DropTable<Purchase>();
+                db.CreateTable<Purchase>();
+
+                List<string> InnerDetails = new List<string>();
+                foreach (var s in values)
+                {
+                    InnerDetails = s.Split(new[] { "<field>" }, StringSplitOptions.None).ToList();
+
+                    objPurchase = new Purchase();
+                    // Each record must have at least five fields and a numeric first field, or the
+                    // caught exception shows the error alert.
+                    objPurchase.Id = Convert.ToInt32(InnerDetails[0]);
+                    objPurchase.PurchaseDate = InnerDetails[1];
+                    objPurchase.ProductID = InnerDetails[2];
+                    objPurchase.PurchaseState = InnerDetails[3];
+                    objPurchase.TransactionID = InnerDetails[4];
+                    objPurchase.Token = InnerDetails[4];
+                    db.Insert(objPurchase);
+                }
+            }
+
+        }
+        catch (IOException)
+        {
+            await DisplayAlert("No Connection", "You are offline. Please retry when you have an Internet connection.", "OK");
+        }
+        catch (System.Net.WebException)
+        {
+            await DisplayAlert("No Connection", "You are offline. Please retry when you have an Internet connection.", "OK");
+        }
+        catch (Exception)
+        {
+            await DisplayAlert("Error", "There was an error connecting to the server.", "OK");
+        }
+    }
+}
