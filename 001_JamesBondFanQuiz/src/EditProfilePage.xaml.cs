@@ -270,7 +270,7 @@ public partial class EditProfilePage : ContentPage
 
 		try
 		{
-			var reqQuestions = "https://app.quizserver.example/TUJBFQ/update-account-details.php?&email=" + Uri.EscapeDataString(txtEmail.Text ?? "") + "&opassword=" + Uri.EscapeDataString(txtOldPassword.Text ?? "") + "&npassword=" + Uri.EscapeDataString(txtNewPassword.Text ?? "") + "&displayname=" + Uri.EscapeDataString(txtDisplayName.Text ?? "") + "&session=" + lstUsers[0].SessionID + "&newsletter=" + strSendNewsLetter;
+			var reqQuestions = MainPage.strWebsite + "update-account-details.php?&email=" + Uri.EscapeDataString(txtEmail.Text ?? "") + "&opassword=" + Uri.EscapeDataString(txtOldPassword.Text ?? "") + "&npassword=" + Uri.EscapeDataString(txtNewPassword.Text ?? "") + "&displayname=" + Uri.EscapeDataString(txtDisplayName.Text ?? "") + "&session=" + lstUsers[0].SessionID + "&newsletter=" + strSendNewsLetter;
 			string response = await client.GetStringAsync(reqQuestions);
 
 			string[] delim = { "<fieldend>" };

@@ -1,4 +1,3 @@
-using JamesBondFanQuiz.Classes;
 using Plugin.LocalNotification;
 using System.Timers;
 
@@ -435,7 +434,7 @@ public partial class FinalScorePage : ContentPage
             // Sends the session, score, answers, league flag, category, challenge key and coin
             // token as plain query values. None of them is URL-encoded, so a value that holds '&',
             // '=' or '#' would split or cut off the later parameters.
-            string uri = "https://app.trivia-host.example/TUJBFQ/submit-scorev3.php?session=" + MainPage.objUser.SessionID +
+            string uri = MainPage.strWebsite + "submit-scorev3.php?session=" + MainPage.objUser.SessionID +
                 "&score=" + strScore +
                 "&difficulty=" + strDifficulty +
                 "&answers=" + strUserAnswers + "&league=" + strLeagueEntry +
@@ -962,7 +961,7 @@ public partial class FinalScorePage : ContentPage
         //Charge coin and store the returned coin token
         try
         {
-            string strURL = "https://app.trivia-host.example/TUJBFQ/charge-coin.php?session=" + MainPage.objUser.SessionID + "&amount=" + amount.ToString() + "&category=" + category.ToString();
+            string strURL = MainPage.strWebsite + "charge-coin.php?session=" + MainPage.objUser.SessionID + "&amount=" + amount.ToString() + "&category=" + category.ToString();
 
             string strServerResponse = await client.GetStringAsync(strURL);
             if (strServerResponse != "")
@@ -1026,7 +1025,7 @@ public partial class FinalScorePage : ContentPage
         {
             if (MainPage.objUser.LoggedIn == 1)
             {
-                string uri = "https://app.trivia-host.example/TUJBFQ/get-reward-key.php?session=" + MainPage.objUser.SessionID;
+                string uri = MainPage.strWebsite + "get-reward-key.php?session=" + MainPage.objUser.SessionID;
 
                 string strServerResponse = await client.GetStringAsync(uri);
                 if (strServerResponse != "")

@@ -44,6 +44,10 @@ namespace JamesBondFanQuiz
         /// </summary>
         public static bool blnFanQuizButtonClicked = false;
         public static string strUserAgent = "com.JamesBondFanQuiz/14.0 (Android; Mobile)";
+        /// <summary>
+        /// Address of the quiz web service; every service call is built from it.
+        /// </summary>
+        public static string strWebsite = "https://app.quizserver.example/TUJBFQ/";
 
         private HttpClient client = new HttpClient();
         private bool blnLoggedIn;
@@ -86,7 +90,7 @@ namespace JamesBondFanQuiz
             {
                 if (strRewardKey != "practise")
                 {
-                    var strURL = "https://app.quizhost.example/api/check-reward-granted.php?session=" + objUser.SessionID + "&reward=" + strRewardKey + "";
+                    var strURL = strWebsite + "check-reward-granted.php?session=" + objUser.SessionID + "&reward=" + strRewardKey + "";
                     var strResponseMessage = await client.GetStringAsync(strURL);
 
                     if (strResponseMessage != "")
@@ -1012,7 +1016,7 @@ namespace JamesBondFanQuiz
         {
             try
             {
-                var strURL = "https://app.quizhost.example/api/verify-item-purchased.php?product=" + strProductID + "&token=" + strToken + "&user=" + strSessionID;
+                var strURL = strWebsite + "verify-item-purchased.php?product=" + strProductID + "&token=" + strToken + "&user=" + strSessionID;
                 var strServerResponse = await client.GetStringAsync(strURL);
 
                 if (strServerResponse != "")
@@ -1121,7 +1125,7 @@ namespace JamesBondFanQuiz
 
         private async void TbiHiScores_Clicked(object sender, EventArgs e)
         {
-            await Navigation.PushAsync(new ListInTabPage());
+            await Navigation.PushAsync(new ScoresPage());
         }
 
         private void TbiTwitter_Clicked(object sender, EventArgs e)
@@ -1254,7 +1258,7 @@ namespace JamesBondFanQuiz
         {
             try
             {
-                string strURL = "https://app.quizhost.example/api/exchange-coins.php?session=" + objUser.SessionID;
+                string strURL = strWebsite + "exchange-coins.php?session=" + objUser.SessionID;
                 var strResponseMessage = await client.GetStringAsync(strURL);
 
                 if (strResponseMessage != "")
@@ -1326,7 +1330,7 @@ namespace JamesBondFanQuiz
             {
                 if (objUser.LoggedIn == 1)
                 {
-                    var strURL = "https://app.quizhost.example/api/get-reward-key.php?session=" + objUser.SessionID + "";
+                    var strURL = strWebsite + "get-reward-key.php?session=" + objUser.SessionID + "";
                     var strResponseMessage = await client.GetStringAsync(strURL);
 
                     if (strResponseMessage != "")
@@ -1398,7 +1402,7 @@ namespace JamesBondFanQuiz
                     BtnUseStreakFreeze.InputTransparent = true;
                     BtnUseStreakFreeze.BackgroundColor = Colors.Gray;
 
-                    var strURL = "https://app.quizhost.example/api/use-streak-freeze.php?" +
+                    var strURL = strWebsite + "use-streak-freeze.php?" +
                     "&user=" + strSessionID;
 
                     var strResponseMessage = await client.GetStringAsync(strURL);
@@ -1517,7 +1521,7 @@ namespace JamesBondFanQuiz
 
         private void BtnViewLeague_Clicked(object sender, EventArgs e)
         {
-            Navigation.PushAsync(new ListInTabPage());
+            Navigation.PushAsync(new ScoresPage());
         }
 
         private async void ImgDiamondsFooter_Tapped(object sender, TappedEventArgs e)
@@ -1634,7 +1638,7 @@ namespace JamesBondFanQuiz
         {
             try
             {
-                string strURL = "https://app.quizhost.example/api/charge-coin.php?session=" + objUser.SessionID + "&amount=" + amount + "&category=" + category;
+                string strURL = strWebsite + "charge-coin.php?session=" + objUser.SessionID + "&amount=" + amount + "&category=" + category;
                 var strResponseMessage = await client.GetStringAsync(strURL);
 
                 if (strResponseMessage != "")
@@ -1865,7 +1869,7 @@ namespace JamesBondFanQuiz
         {
             try
             {
-                var strURL = "https://app.quizhost.example/api/check-head-to-head-games.php?session=" + objUser.SessionID;
+                var strURL = strWebsite + "check-head-to-head-games.php?session=" + objUser.SessionID;
                 var strResponseMessage = await client.GetStringAsync(strURL);
 
                 char[] strCommaSeparator = { ',' };

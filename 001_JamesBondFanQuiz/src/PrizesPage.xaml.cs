@@ -59,7 +59,7 @@ namespace JamesBondFanQuiz
         {
             try
             {
-                string strPlayerDataURL = "https://app.quizhost.example/TUJBFQ/verify-prize.php?session=" + MainPage.objUser.SessionID + "&prize=" + strPrizeID;
+                string strPlayerDataURL = MainPage.strWebsite + "verify-prize.php?session=" + MainPage.objUser.SessionID + "&prize=" + strPrizeID;
                 var strResponse = await client.GetStringAsync(strPlayerDataURL);
 
                 // An empty reply changes nothing and shows nothing to the player.
@@ -120,7 +120,7 @@ namespace JamesBondFanQuiz
         {
             try
             {
-                string strPlayerDataURL = "https://app.quizhost.example/TUJBFQ/exchange-bullion.php?session=" + MainPage.objUser.SessionID;
+                string strPlayerDataURL = MainPage.strWebsite + "exchange-bullion.php?session=" + MainPage.objUser.SessionID;
                 var strResponse = await client.GetStringAsync(strPlayerDataURL);
 
                 if (strResponse != "")

@@ -259,7 +259,7 @@ public partial class PurchaseStreakFreezePage : ContentPage
     {
         try
         {
-            var strData = "https://app.quizhost.example/TUJBFQ/verify-item-purchased.php?product=" + strProductID + "&token=" + strToken + "&user=" + strSessionID;
+            var strData = MainPage.strWebsite + "verify-item-purchased.php?product=" + strProductID + "&token=" + strToken + "&user=" + strSessionID;
             var data = await client.GetStringAsync(strData);
 
             if (data != "")

@@ -121,7 +121,7 @@ public partial class QuizCategoryPage : ContentPage
 
         try
         {
-            url = "https://app.triviahub.example/browse-categories.php?user=" + MainPage.objUser.SessionID + "&quiz=1";
+            url = MainPage.strWebsite + "browse-categories.php?user=" + MainPage.objUser.SessionID + "&quiz=1";
             resultString = await client.GetStringAsync(url);
             // The list is cleared only after the request succeeds, so a failed fetch keeps
             // whatever categories were already shown.
@@ -293,7 +293,7 @@ public partial class QuizCategoryPage : ContentPage
 
         try
         {
-            url = "https://app.triviahub.example/TUJBFQ/charge-coin.php?session=" + MainPage.objUser.SessionID + "&amount=" + amount + "&category=" + category;
+            url = MainPage.strWebsite + "charge-coin.php?session=" + MainPage.objUser.SessionID + "&amount=" + amount + "&category=" + category;
 
             resultString = await client.GetStringAsync(url);
 
@@ -363,7 +363,7 @@ public partial class QuizCategoryPage : ContentPage
 
         try
         {
-            url = "https://app.triviahub.example/TUJBFQ/get-reward-key.php?session=" + MainPage.objUser.SessionID;
+            url = MainPage.strWebsite + "get-reward-key.php?session=" + MainPage.objUser.SessionID;
 
             resultString = await client.GetStringAsync(url);
 

@@ -370,15 +370,15 @@ public partial class QuizPage : ContentPage
             // intCategory is 0.
             if (intCategory > 0)
             {
-                strServerResponse = await client.GetStringAsync("https://app.quizserver.example/TUJBFQ/choose-questionsv2.php?category=" + intCategory);
+                strServerResponse = await client.GetStringAsync(MainPage.strWebsite + "choose-questionsv2.php?category=" + intCategory);
             }
             else if (blnHeadToHead == true)
             {
-                strServerResponse = await client.GetStringAsync("https://app.quizserver.example/TUJBFQ/find-challenger.php?session=" + MainPage.objUser.SessionID + "&difficulty=" + intDifficulty);
+                strServerResponse = await client.GetStringAsync(MainPage.strWebsite + "find-challenger.php?session=" + MainPage.objUser.SessionID + "&difficulty=" + intDifficulty);
             }
             else
             {
-                strServerResponse = await client.GetStringAsync("https://app.quizserver.example/TUJBFQ/choose-questionsv2.php?difficulty=" + intDifficulty);
+                strServerResponse = await client.GetStringAsync(MainPage.strWebsite + "choose-questionsv2.php?difficulty=" + intDifficulty);
             }
 
             // A response whose first comma-separated field is "0" means no questions. The list

@@ -1,6 +1,4 @@
 using System;
-using Xamarin.Forms;
-using Xamarin.Forms.Xaml;
 using Plugin.InAppBilling;
 
 namespace JamesBondFanQuiz
@@ -23,7 +21,14 @@ namespace JamesBondFanQuiz
 		/// </summary>
 		void TbiProfile_Clicked(object sender, System.EventArgs e)
 		{
-			
+			if (MainPage.objUser.LoggedIn == 1)
+			{
+				Navigation.PushAsync(new EditProfilePage());
+			}
+			else
+			{
+				Navigation.PushAsync(new TabbedLoginRegisterPage());
+			}
 		}
 
 		void TbiHiScores_Clicked(object sender, System.EventArgs e)
@@ -32,17 +37,17 @@ namespace JamesBondFanQuiz
 		}
 		void TbiTwitter_Clicked(object sender, System.EventArgs e)
 		{
-			
+			Launcher.OpenAsync("https://twitter.com/example_account");
 		}
 
 		void TbiHelp_Clicked(object sender, System.EventArgs e)
 		{
-			
+			Navigation.PushAsync(new HelpPage());
 		}
 
 		void TbiLogin_Clicked(object sender, System.EventArgs e)
 		{
-			
+			Navigation.PushAsync(new TabbedLoginRegisterPage());
 		}
 	}
 }

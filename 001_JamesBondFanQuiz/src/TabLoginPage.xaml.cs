@@ -1,9 +1,6 @@
 using System;
 using System.Linq;
 using JamesBondFanQuiz.Models;
-using Xamarin.Forms;
-using Xamarin.Forms.Xaml;
-using Xamarin.Essentials;
 using System.Net;
 using System.Net.Http;
 using System.IO;
@@ -27,7 +24,7 @@ namespace JamesBondFanQuiz
             base.OnAppearing();
             Connectivity.ConnectivityChanged += Connectivity_ConnectivityChanged;
             CheckConnection();
-            SQLite.SQLiteConnection db = new SQLite.SQLiteConnection(App.pstrDBFilePath);
+            SQLite.SQLiteConnection db = new SQLite.SQLiteConnection(MainPage.strDBCompletePath);
             db.CreateTable<UserAccount>();
             List<UserAccount> lstUser = db.Query<UserAccount>("select * from UserAccount where Id=1 and Remember=1");
             db.Close();
@@ -86,7 +83,7 @@ namespace JamesBondFanQuiz
         {
             try
             {
-                string url = "https://app.triviahost.example/TUJBFQ/login.php?username=" + Uri.EscapeDataString(txtEmail.Text) + "&password=" + Uri.EscapeDataString(txtPassword.Text);
+                string url = MainPage.strWebsite + "login.php?username=" + Uri.EscapeDataString(txtEmail.Text) + "&password=" + Uri.EscapeDataString(txtPassword.Text);
 
                 var responseAPI = await client.GetStringAsync(url);
 
@@ -125,7 +122,7 @@ namespace JamesBondFanQuiz
                         txtPassword.Text = "";
                     }
 
-                    SQLite.SQLiteConnection db = new SQLite.SQLiteConnection(App.pstrDBFilePath);
+                    SQLite.SQLiteConnection db = new SQLite.SQLiteConnection(MainPage.strDBCompletePath);
                     db.CreateTable<UserAccount>();
                     db.Delete(objUser);
                     db.Insert(objUser);
@@ -189,7 +186,7 @@ namespace JamesBondFanQuiz
         {
             try
             {
-                string url = "https://app.triviahost.example/TUJBFQ/request-password-reset.php?email=" + Uri.EscapeDataString(txtEmail.Text);
+                string url = MainPage.strWebsite + "request-password-reset.php?email=" + Uri.EscapeDataString(txtEmail.Text);
 
                 var responseAPI = await client.GetStringAsync(url);
 

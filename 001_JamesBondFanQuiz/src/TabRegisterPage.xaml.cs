@@ -3,9 +3,6 @@ using System;
 using System.Linq;
 using System.Net.Http;
 using SQLite;
-using Xamarin.Essentials;
-using Xamarin.Forms;
-using Xamarin.Forms.Xaml;
 
 namespace JamesBondFanQuiz
 {
@@ -78,7 +75,7 @@ namespace JamesBondFanQuiz
             try
             {
                 var uri =
-                    "https://app.quizhost.example/TUJBFQ/create_user.php?email=" + Uri.EscapeDataString(txtEmail.Text) + "&password=" +
+                    MainPage.strWebsite + "create_user.php?email=" + Uri.EscapeDataString(txtEmail.Text) + "&password=" +
                     Uri.EscapeDataString(txtPassword.Text) + "&displayname=" + Uri.EscapeDataString(txtDisplayName.Text) + "&newsletter=" + newsLetter;
                 var content = await client.GetStringAsync(uri);
 
@@ -103,7 +100,7 @@ namespace JamesBondFanQuiz
                     }
                     else objUserData.Remember = 0;
 
-                    var _conn = new SQLiteConnection(App.pstrDBFilePath);
+                    var _conn = new SQLiteConnection(MainPage.strDBCompletePath);
                     _conn.CreateTable<UserAccount>();
                     _conn.Delete(objUserData);
                     var intCount = _conn.Insert(objUserData);

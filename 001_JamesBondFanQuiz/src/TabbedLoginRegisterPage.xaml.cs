@@ -65,7 +65,7 @@ private async void BtnSubmitLogin_Clicked(object sender, EventArgs e)
     {
       try
       {
-        string strResult = await client.GetStringAsync("https://app.quizserver.example/TUJBFQ/login-v2.php?username=" + Uri.EscapeDataString(TxtLoginEmail.Text) + "&password=" + Uri.EscapeDataString(TxtLoginPassword.Text));
+        string strResult = await client.GetStringAsync(MainPage.strWebsite + "login-v2.php?username=" + Uri.EscapeDataString(TxtLoginEmail.Text) + "&password=" + Uri.EscapeDataString(TxtLoginPassword.Text));
         List<string> listResult = strResult.Split(",").ToList();
         // Result[0]==1 indicates login succesful
         // Otherwise Result[1] contains an error message
@@ -164,7 +164,7 @@ private async void BtnSubmitLogin_Clicked(object sender, EventArgs e)
       try
       {
         client.DefaultRequestHeaders.Add("User-Agent", MainPage.strUserAgent);
-        string strResult = await client.GetStringAsync("https://app.quizserver.example/TUJBFQ/request-password-reset.php?email=" + Uri.EscapeDataString(TxtLoginEmail.Text));
+        string strResult = await client.GetStringAsync(MainPage.strWebsite + "request-password-reset.php?email=" + Uri.EscapeDataString(TxtLoginEmail.Text));
         List<string> listResult = strResult.Split(",").ToList();
         // Result[0]==1 indicates password reset succesful
         // Otherwise Result[1] contains an error message
@@ -272,7 +272,7 @@ private async void BtnSubmitLogin_Clicked(object sender, EventArgs e)
       }
       try
       {
-        string strResult = await client.GetStringAsync("https://app.quizserver.example/TUJBFQ/create_user.php?email=" + Uri.EscapeDataString(TxtRegisterEmail.Text) + "&password=" + Uri.EscapeDataString(TxtRegisterPassword.Text) + "&displayname=" + Uri.EscapeDataString(TxtRegisterDisplayName.Text) + "&newsletter=" + blnSendNewsLetter);
+        string strResult = await client.GetStringAsync(MainPage.strWebsite + "create_user.php?email=" + Uri.EscapeDataString(TxtRegisterEmail.Text) + "&password=" + Uri.EscapeDataString(TxtRegisterPassword.Text) + "&displayname=" + Uri.EscapeDataString(TxtRegisterDisplayName.Text) + "&newsletter=" + blnSendNewsLetter);
         List<string> listResult = strResult.Split(",").ToList();
         // listResult[0]==1 indicated success etc
         if (listResult[0] != "1")
@@ -381,7 +381,7 @@ private async void BtnSubmitLogin_Clicked(object sender, EventArgs e)
       // Check against cloud backup
       try
       {
-        string strResult = await client.GetStringAsync("https://app.quizserver.example/TUJBFQ/get-purchases.php?user=" + MainPage.objUser.SessionID);
+        string strResult = await client.GetStringAsync(MainPage.strWebsite + "get-purchases.php?user=" + MainPage.objUser.SessionID);
         List<string> listResult = strResult.Split("<record>\r\n").ToList();
         // listResult[0]==1 found, listResult[0]==0 not found
         if (listResult[0] != "0")

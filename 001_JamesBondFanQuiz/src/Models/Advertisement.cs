@@ -128,7 +128,7 @@ namespace JamesBondFanQuiz.Models
         /// </summary>
         public async Task GetAdDetails()
         {
-            string localURL = "https://app.quiz-service.example/TUJBFQ/get-ads.php" + "?key=" + AdOffset.ToString();
+            string localURL = MainPage.strWebsite + "get-ads.php" + "?key=" + AdOffset.ToString();
             var content = await client.GetStringAsync(localURL);
             // The reply is fields joined by "<fieldend>": 0 status, 1 header, 2 image file, 3
             // text, 4 colour, 5 link, 6 last-advert flag.
