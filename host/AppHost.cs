@@ -6,6 +6,7 @@ using System.Reflection;
 using System.Text;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui;
+using Microsoft.Maui.Animations;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.ApplicationModel.DataTransfer;
 using Microsoft.Maui.Controls;
@@ -44,7 +45,12 @@ namespace JamesBondFanQuiz.Host
             // Before anything touches MainPage: its static fields read the app-data folder once.
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create);
             if (serverAddress != null)
+            {
                 MainPage.strWebsite = serverAddress;
+                // One request ahead, so the first of the app's requests starts as quickly as the others
+                // (the run loop counts requests in flight to know when a reply is still due).
+                try { new HttpClient().GetStringAsync(serverAddress + "warm-up").Wait(10000); } catch (Exception) { }
+            }
             loop = new RunLoop(e => Print("error: " + e.GetType().Name + ": " + e.Message));
             DispatcherProvider.SetCurrent(loop);
             LocalNotificationCenter.Current.NotificationScheduled += n =>
@@ -58,6 +64,7 @@ namespace JamesBondFanQuiz.Host
                     builder.Services.AddSingleton<ILauncher>(new HostLauncher(this));
                     builder.Services.AddSingleton<IShare>(new HostShare(this));
                     builder.Services.AddSingleton<IDeviceInfo>(new HostDeviceInfo());
+                    builder.Services.AddSingleton<IAnimationManager>(new AnimationManager(new LoopTicker(loop)));
                     builder.Services.AddKeyedSingleton<Func<Page, AlertArguments, Task<bool>>>("Microsoft.Maui.Controls.DisplayAlert", (Func<Page, AlertArguments, Task<bool>>)ShowAlert);
                 });
                 app = (Application)mauiApp.Services.GetRequiredService<IApplication>();
@@ -381,7 +388,12 @@ namespace JamesBondFanQuiz.Host
             public void Set(bool online)
             {
                 NetworkAccess = online ? NetworkAccess.Internet : NetworkAccess.None;
-                ConnectivityChanged?.Invoke(this, new ConnectivityChangedEventArgs(NetworkAccess, ConnectionProfiles));
+                // Each page that listens is told, even when an earlier one throws.
+                foreach (EventHandler<ConnectivityChangedEventArgs> handler in ConnectivityChanged?.GetInvocationList() ?? Array.Empty<Delegate>())
+                {
+                    try { handler(this, new ConnectivityChangedEventArgs(NetworkAccess, ConnectionProfiles)); }
+                    catch (Exception e) { Console.Error.WriteLine("error: " + e.Message); }
+                }
             }
         }
 
@@ -422,6 +434,26 @@ namespace JamesBondFanQuiz.Host
             public DevicePlatform Platform => DevicePlatform.Android;
             public DeviceIdiom Idiom => DeviceIdiom.Phone;
             public DeviceType DeviceType => DeviceType.Virtual;
+        }
+
+        /// <summary>Animation frames (the pages' fades) come from a timer on the run loop.</summary>
+        class LoopTicker : ITicker
+        {
+            readonly IDispatcherTimer timer;
+
+            public LoopTicker(RunLoop loop)
+            {
+                timer = loop.CreateTimer();
+                timer.Interval = TimeSpan.FromMilliseconds(16);
+                timer.Tick += (s, e) => Fire?.Invoke();
+            }
+
+            public bool IsRunning => timer.IsRunning;
+            public bool SystemEnabled => true;
+            public int MaxFps { get; set; } = 60;
+            public Action Fire { get; set; }
+            public void Start() => timer.Start();
+            public void Stop() => timer.Stop();
         }
 
         class FontSizes : IFontNamedSizeService
