@@ -258,8 +258,10 @@ namespace JamesBondFanQuiz.Host
                         Walk(Realise(listView, listView.ItemTemplate, value), names, items);
                     return;
             }
-            if (!(element is Image) && HasTap(element) && name != null)
-                items.Add(new Item { Kind = "tappable", Name = name, Text = State((View)element), Target = element });
+            if (!(element is Image) && HasTap(element))
+                items.Add(new Item { Kind = "tappable", Name = name, Text = Colour(element) + State((View)element), Target = element });
+            else if (element is Frame or Border && name != null)
+                items.Add(new Item { Kind = "frame", Name = name, Text = Colour(element), Target = element });
             foreach (var child in ((IVisualTreeElement)element).GetVisualChildren().OfType<Element>())
                 Walk(child, names, items);
         }
@@ -279,6 +281,8 @@ namespace JamesBondFanQuiz.Host
             }
             return view;
         }
+
+        static string Colour(Element element) => (element as VisualElement)?.BackgroundColor?.ToHex() ?? "";
 
         static string State(VisualElement element) =>
             Refusal(element) is string why && !why.Contains("hidden") ? " (" + why + ")" : "";

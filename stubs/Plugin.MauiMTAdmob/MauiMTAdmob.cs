@@ -51,6 +51,10 @@ namespace Plugin.MauiMTAdmob
             });
         }
 
+        /// <summary>
+        /// The ad plays to its end (the reward is earned), and the user closes it once the app has
+        /// handled the reward: OnRewardedClosed follows when the reward handlers' async work is done.
+        /// </summary>
         public void ShowRewarded()
         {
             if (!rewardedLoaded)
@@ -59,12 +63,66 @@ namespace Plugin.MauiMTAdmob
                 return;
             }
             rewardedLoaded = false;
-            Raise(() => OnUserEarnedReward?.Invoke(this, EventArgs.Empty));
-            Raise(() => OnRewardedClosed?.Invoke(this, EventArgs.Empty));
+            var context = SynchronizationContext.Current;
+            if (context == null)
+            {
+                OnUserEarnedReward?.Invoke(this, EventArgs.Empty);
+                OnRewardedClosed?.Invoke(this, EventArgs.Empty);
+                return;
+            }
+            context.Post(_ =>
+            {
+                var reward = new RewardContext(context, () => OnRewardedClosed?.Invoke(this, EventArgs.Empty));
+                reward.Run(() => OnUserEarnedReward?.Invoke(this, EventArgs.Empty));
+            }, null);
         }
 
         public void ShowInterstitial()
         {
+        }
+    }
+
+    /// <summary>
+    /// Runs the reward handlers on the main thread and counts their async work (async void methods
+    /// report to the SynchronizationContext they start on); when all of it is done, the ad closes.
+    /// </summary>
+    class RewardContext : SynchronizationContext
+    {
+        readonly SynchronizationContext main;
+        readonly Action closed;
+        int pending;
+
+        public RewardContext(SynchronizationContext main, Action closed)
+        {
+            this.main = main;
+            this.closed = closed;
+        }
+
+        public void Run(Action action)
+        {
+            OperationStarted();
+            Within(action);
+            OperationCompleted();
+        }
+
+        void Within(Action action)
+        {
+            var previous = Current;
+            SetSynchronizationContext(this);
+            try { action(); }
+            finally { SetSynchronizationContext(previous); }
+        }
+
+        public override void Post(SendOrPostCallback d, object state) => main.Post(_ => Within(() => d(state)), null);
+
+        public override void Send(SendOrPostCallback d, object state) => main.Send(_ => Within(() => d(state)), null);
+
+        public override void OperationStarted() => pending++;
+
+        public override void OperationCompleted()
+        {
+            if (--pending == 0)
+                main.Post(_ => closed(), null);
         }
     }
 }

@@ -56,7 +56,7 @@ class Question
 
 class QuizServer
 {
-    const string NoSession = "Your session has expired, please log in again";
+    const string NoSession = "Your session has expired - please log in again";
     readonly List<Account> accounts = new();
     readonly List<Question> questions = new();
     readonly List<(int Id, string Name)> categories = new();
@@ -248,7 +248,7 @@ class QuizServer
                 if (a == null)
                     return "0," + NoSession;
                 if (!InFreezeWindow(a) || a.Freezes < 1)
-                    return "0,A streak freeze can only be used within 24 hours of your streak ending, with a streak freeze left";
+                    return "0,A streak freeze can only be used within 24 hours of your streak ending and with a streak freeze left";
                 a.Freezes -= 1;
                 a.StreakExpiry = DateTime.Now.AddHours(24);
                 return "1," + a.Freezes + ",24:0:0," + a.Streak;

@@ -35,9 +35,9 @@ namespace JamesBondFanQuiz.Tests
         readonly Process process;
         public readonly string Address;
 
-        public Server()
+        public Server(int port = 0)
         {
-            process = Process.Start(new ProcessStartInfo("dotnet", $"\"{Repo.Built("stubs/QuizServer", "QuizServer.dll")}\" --urls http://127.0.0.1:0")
+            process = Process.Start(new ProcessStartInfo("dotnet", $"\"{Repo.Built("stubs/QuizServer", "QuizServer.dll")}\" --urls http://127.0.0.1:{port}")
             {
                 RedirectStandardOutput = true, UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(Repo.Built("stubs/QuizServer", "QuizServer.dll")),
             });
@@ -50,12 +50,16 @@ namespace JamesBondFanQuiz.Tests
             Task.Run(() => process.StandardOutput.ReadToEnd());
         }
 
+        public int Port => new Uri(Address).Port;
+
         public string Get(string query) => new HttpClient().GetStringAsync(Address + query).Result;
 
         public void Dispose()
         {
+            if (process.HasExited)
+                return;
             process.Kill(true);
-            process.Dispose();
+            process.WaitForExit();
         }
     }
 
@@ -107,17 +111,22 @@ namespace JamesBondFanQuiz.Tests
             Do("tap TbiLogin", "type TxtLoginEmail " + email, "type TxtLoginPassword " + password, "tap BtnSubmitLogin", "show");
 
         /// <summary>Plays the quiz that is open: the right answer for the first `right` questions, a wrong one after.</summary>
-        public string PlayQuiz(int right)
+        public string PlayQuiz(int right, int questions = 10)
         {
-            var correct = Repo.Questions().Select(q => q[5]).ToHashSet();
+            var correct = Repo.Questions().ToDictionary(q => q[3], q => q[5]);
             var text = new StringBuilder();
-            for (var i = 0; i < 10; i++)
+            for (var i = 0; i < questions; i++)
             {
-                var screen = Do("wait 2.1", "show");
+                // The answers show a second or two after the question.
+                var screen = Do("wait 1", "show");
+                while (!screen.Contains("BtnAnswer1: ") || screen.Contains("BtnAnswer1:  (disabled)"))
+                    screen = Do("wait 0.3", "show");
                 text.Append(screen);
                 var answers = Enumerable.Range(1, 4).Select(n => screen.Split('\n').First(l => l.Contains("button BtnAnswer" + n + ": "))).ToList();
-                var chosen = answers.FindIndex(a => correct.Contains(a[(a.IndexOf(": ") + 2)..].Replace(" (disabled)", "").Trim()) == i < right) + 1;
-                text.Append(Do("tap BtnAnswer" + chosen));
+                var question = screen.Split('\n').First(l => l.Contains("LblQuestion: "));
+                var answer = correct[question[(question.IndexOf(": ") + 2)..].Trim()];
+                var chosen = answers.FindIndex(a => a.EndsWith(": " + answer) == i < right) + 1;
+                text.Append(Do("tap BtnAnswer" + chosen, "show"));
                 if (i < right)
                     text.Append(Do("accept"));
                 text.Append(Do("tap BtnNext"));
@@ -129,6 +138,7 @@ namespace JamesBondFanQuiz.Tests
         {
             try
             {
+                File.WriteAllText(Path.Combine(Home, "host-output.txt"), all.ToString());
                 process.StandardInput.Close();
                 if (!process.WaitForExit(10000))
                     process.Kill(true);
