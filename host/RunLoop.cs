@@ -17,6 +17,8 @@ namespace JamesBondFanQuiz.Host
 
         public RunLoop(Action<Exception> onError)
         {
+            // Requests start on the thread pool; enough threads keep that start from lagging behind.
+            ThreadPool.SetMinThreads(Math.Max(16, Environment.ProcessorCount), 16);
             // HttpClient reports its requests in flight, so the loop knows when a server reply is still due.
             httpListener.InstrumentPublished = (instrument, listener) =>
             {

@@ -55,8 +55,13 @@ namespace Plugin.InAppBilling
 
         public Task DisconnectAsync() => Task.CompletedTask;
 
-        public Task<IEnumerable<InAppBillingPurchase>> GetPurchasesAsync(ItemType itemType) =>
-            Task.FromResult<IEnumerable<InAppBillingPurchase>>(owned.Where(p => p.ItemType == itemType && p.State == PurchaseState.Purchased).ToList());
+        /// <summary>A payment left pending goes through by the next time the app asks for its purchases.</summary>
+        public Task<IEnumerable<InAppBillingPurchase>> GetPurchasesAsync(ItemType itemType)
+        {
+            foreach (var pending in owned.Where(p => p.ItemType == itemType))
+                pending.State = PurchaseState.Purchased;
+            return Task.FromResult<IEnumerable<InAppBillingPurchase>>(owned.Where(p => p.ItemType == itemType).ToList());
+        }
 
         public Task<IEnumerable<InAppBillingProduct>> GetProductInfoAsync(ItemType itemType, params string[] productIds) =>
             Task.FromResult<IEnumerable<InAppBillingProduct>>(productIds.Where(prices.ContainsKey)

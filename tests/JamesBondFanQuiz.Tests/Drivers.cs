@@ -52,8 +52,6 @@ namespace JamesBondFanQuiz.Tests
 
         public int Port => new Uri(Address).Port;
 
-        public string Get(string query) => new HttpClient().GetStringAsync(Address + query).Result;
-
         public void Dispose()
         {
             if (process.HasExited)
