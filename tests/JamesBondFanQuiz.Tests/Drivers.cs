@@ -108,6 +108,13 @@ namespace JamesBondFanQuiz.Tests
         public string Login(string email, string password) =>
             Do("tap TbiLogin", "type TxtLoginEmail " + email, "type TxtLoginPassword " + password, "tap BtnSubmitLogin", "show");
 
+        /// <summary>Answers the ad question with Accept, then logs in.</summary>
+        public string AcceptAdsAndLogin(string email, string password)
+        {
+            Do("accept");
+            return Login(email, password);
+        }
+
         /// <summary>Plays the quiz that is open: the right answer for the first `right` questions, a wrong one after.</summary>
         public string PlayQuiz(int right, int questions = 10)
         {

@@ -9,12 +9,6 @@ namespace JamesBondFanQuiz.Tests
         const string Rival = "rival@example.com", RivalPassword = "Rival0070";
         const string Recruit = "recruit@example.com", RecruitPassword = "Recruit007";
 
-        static string LoggedIn(App app, string email, string password)
-        {
-            app.Do("accept");
-            return app.Login(email, password);
-        }
-
         [Fact]
         public void PractiseQuizShowsTheScorePageWithItsBanner()
         {
@@ -42,7 +36,7 @@ namespace JamesBondFanQuiz.Tests
         {
             using var server = new Server();
             using var app = new App(server);
-            LoggedIn(app, Agent, AgentPassword);
+            app.AcceptAdsAndLogin(Agent, AgentPassword);
             var first = app.Do("tap btnFanQuiz", "show");
             Assert.Matches("button BtnAnswer1: ( \\(disabled\\))?\n", first);
             // The first question is left to time out: it counts as wrong.
@@ -71,14 +65,14 @@ namespace JamesBondFanQuiz.Tests
             using var server = new Server();
             using (var agent = new App(server))
             {
-                LoggedIn(agent, Agent, AgentPassword);
+                agent.AcceptAdsAndLogin(Agent, AgentPassword);
                 var superFan = agent.Do("tap btnSuperFanQuiz", "wait 2", "show");
                 var question = superFan.Split('\n').First(l => l.Contains("LblQuestion: "));
                 Assert.Contains(Repo.Questions().Where(q => q[1] == "2"), q => question.EndsWith(q[3]));
             }
             var port = server.Port;
             using var app = new App(server);
-            LoggedIn(app, Recruit, RecruitPassword);
+            app.AcceptAdsAndLogin(Recruit, RecruitPassword);
             Assert.Contains("alert: Unlock SuperFan Quiz At 500 XP", app.Do("tap btnSuperFanQuiz"));
             Assert.Contains("alert: Unlock SuperFan Quiz League At 500 XP", app.Do("accept", "tap imgTabA", "tap BtnSuperFanQuizLeague"));
             Assert.Contains("alert: Unlock SuperFan Quiz Duel At 500 XP", app.Do("accept", "tap imgTabD", "tap BtnHeadToHeadSuperFanQuiz"));
@@ -98,11 +92,11 @@ namespace JamesBondFanQuiz.Tests
             using var server = new Server();
             using (var recruit = new App(server))
             {
-                LoggedIn(recruit, Recruit, RecruitPassword);
+                recruit.AcceptAdsAndLogin(Recruit, RecruitPassword);
                 Assert.Contains("alert: Watch Advert? | League entry costs 1 gold sovereign", recruit.Do("tap imgTabA", "tap BtnFanQuizLeague"));
             }
             using var app = new App(server);
-            LoggedIn(app, Agent, AgentPassword);
+            app.AcceptAdsAndLogin(Agent, AgentPassword);
             Assert.Contains("label LblLeagueEntryPrice: First league entry of the day is free - use it now!", app.Do("tap imgTabA", "show"));
             app.Do("tap BtnFanQuizLeague");
             var quiz = app.PlayQuiz(1);
@@ -124,7 +118,7 @@ namespace JamesBondFanQuiz.Tests
             using var server = new Server();
             using (var recruit = new App(server))
             {
-                LoggedIn(recruit, Recruit, RecruitPassword);
+                recruit.AcceptAdsAndLogin(Recruit, RecruitPassword);
                 Assert.Contains("alert: Watch Advert? | Each category quiz costs 1 gold sovereign", recruit.Do("tap TbiCategory", "tap Missions"));
                 Assert.Contains("alert: Reward Earned | 1 Gold Sovereign Earned", recruit.Do("accept"));
                 Assert.Contains("label LblCoins: Gold Sovereigns: 1", recruit.Do("accept", "show"));
@@ -132,7 +126,7 @@ namespace JamesBondFanQuiz.Tests
                 Assert.Contains("label LblCoins: Gold Sovereigns: 2", recruit.Do("accept", "show"));
             }
             using var app = new App(server);
-            LoggedIn(app, Agent, AgentPassword);
+            app.AcceptAdsAndLogin(Agent, AgentPassword);
             var categories = app.Do("tap TbiCategory", "show");
             Assert.Contains("label: Villains", categories);
             Assert.Contains("tappable: #000000", categories);
@@ -155,7 +149,7 @@ namespace JamesBondFanQuiz.Tests
             using (var agent = new App(server))
             {
                 home = agent.Home;
-                LoggedIn(agent, Agent, AgentPassword);
+                agent.AcceptAdsAndLogin(Agent, AgentPassword);
                 Assert.Contains("alert: No Duel Opponent Available", agent.Do("tap imgTabD", "tap BtnHeadToHeadFanQuiz"));
                 agent.Do("accept");
                 Assert.Contains("alert: Quiz Review | Your duel challenge has been submitted.", agent.PlayQuiz(5));
@@ -180,7 +174,7 @@ namespace JamesBondFanQuiz.Tests
             using (var app = new App(server))
             {
                 home = app.Home;
-                LoggedIn(app, Agent, AgentPassword);
+                app.AcceptAdsAndLogin(Agent, AgentPassword);
                 Assert.Contains("alert: Reward Earned | 1 Gold Sovereign Earned", app.Do("tap ImgTab2", "tap BtnWatchAd"));
                 Assert.Contains("label LblCoins: Gold Sovereigns: 31", app.Do("accept", "show"));
                 Assert.Contains("alert: Reward Earned", app.Do("tap ImgCoinsFooter", "accept"));
@@ -195,7 +189,7 @@ namespace JamesBondFanQuiz.Tests
         {
             using var server = new Server();
             using var app = new App(server);
-            LoggedIn(app, Agent, AgentPassword);
+            app.AcceptAdsAndLogin(Agent, AgentPassword);
             Assert.Contains("alert: Streak Freeze Added", app.Do("tap ImgTab2", "tap BtnExchangeCoins"));
             var after = app.Do("accept", "show");
             Assert.Contains("label LblCoins: Gold Sovereigns: 5", after);
@@ -209,7 +203,7 @@ namespace JamesBondFanQuiz.Tests
             using var server = new Server();
             using (var shop = new App(server))
             {
-                var ended = LoggedIn(shop, Rival, RivalPassword);
+                var ended = shop.AcceptAdsAndLogin(Rival, RivalPassword);
                 Assert.Contains("alert: Streak Ended!", ended);
                 Assert.Contains("== Purchase Streak Freezes", shop.Do("accept", "show"));
             }
@@ -217,7 +211,7 @@ namespace JamesBondFanQuiz.Tests
             using (var app = new App(server))
             {
                 home = app.Home;
-                var ended = LoggedIn(app, Rival, RivalPassword);
+                var ended = app.AcceptAdsAndLogin(Rival, RivalPassword);
                 Assert.Contains("alert: Streak Ended!", ended);
                 var zero = app.Do("cancel", "tap ImgTab3", "show");
                 Assert.Contains("label LblStreak: Daily Streak: 0", zero);
@@ -235,7 +229,7 @@ namespace JamesBondFanQuiz.Tests
         {
             using var server = new Server();
             using var app = new App(server);
-            LoggedIn(app, Agent, AgentPassword);
+            app.AcceptAdsAndLogin(Agent, AgentPassword);
             var shop = app.Do("tap TbiShop", "show");
             Assert.Contains("button BtnPurchase1DayFreeze: Buy for £0.99", shop);
             Assert.Contains("button BtnPurchase10DayFreeze: Buy for £4.99", shop);
@@ -249,7 +243,7 @@ namespace JamesBondFanQuiz.Tests
         {
             using var server = new Server();
             using var app = new App(server);
-            LoggedIn(app, Agent, AgentPassword);
+            app.AcceptAdsAndLogin(Agent, AgentPassword);
             var page = app.Do("tap TbiProfile", "tap BtnUnlockFullVersion", "show");
             Assert.Contains("button BtnPurchaseFullVersion: Upgrade To Full Version (£3.99)", page);
             Assert.Contains("== Purchase Full Version", app.Do("tap BtnPurchaseFullVersion", "show"));
@@ -261,7 +255,7 @@ namespace JamesBondFanQuiz.Tests
         {
             using var server = new Server();
             using var app = new App(server);
-            LoggedIn(app, Agent, AgentPassword);
+            app.AcceptAdsAndLogin(Agent, AgentPassword);
             var prizes = app.Do("tap BtnViewPrizes", "show");
             Assert.Contains("label LblDiamonds: Diamonds: 6", prizes);
             Assert.Contains("label LblIngots: Gold Bullion: 150", prizes);

@@ -123,8 +123,7 @@ namespace JamesBondFanQuiz.Tests
         {
             using var server = new Server();
             using var app = new App(server);
-            app.Do("accept");
-            app.Login(Agent, AgentPassword);
+            app.AcceptAdsAndLogin(Agent, AgentPassword);
             var loggedOut = app.Do("tap TbiLogin", "show");
             Assert.Contains("toolbar TbiLogin: Login/Register", loggedOut);
             Assert.Contains("label LblXP: XP: 0", loggedOut);
@@ -141,8 +140,7 @@ namespace JamesBondFanQuiz.Tests
         {
             using var server = new Server();
             using var app = new App(server);
-            app.Do("accept");
-            app.Login(Agent, AgentPassword);
+            app.AcceptAdsAndLogin(Agent, AgentPassword);
             var profile = app.Do("tap TbiProfile", "show");
             Assert.Contains("entry txtEmail: " + Agent, profile);
             Assert.Contains("checkbox ChkSendNewsletter: [x]", profile);
@@ -161,8 +159,7 @@ namespace JamesBondFanQuiz.Tests
         {
             using var server = new Server();
             using var app = new App(server);
-            app.Do("accept");
-            app.Login("recruit@example.com", "Recruit007");
+            app.AcceptAdsAndLogin("recruit@example.com", "Recruit007");
             Assert.Contains("label: You have not made any purchases yet", app.Do("tap TbiProfile", "tap TbiPurchases", "show"));
         }
 
