@@ -134,24 +134,14 @@ namespace JamesBondFanQuiz.Host
                 case "type":
                 {
                     var space = argument.IndexOf(' ');
-                    var name = space < 0 ? argument : argument[..space];
-                    if (Usable(Find(name), out var entry) is Entry field)
-                        field.Text = space < 0 ? "" : argument[(space + 1)..];
-                    else if (entry != null)
-                        Print("refused: " + name + " is not a text field");
+                    Use<Entry>(space < 0 ? argument : argument[..space], "a text field", field => field.Text = space < 0 ? "" : argument[(space + 1)..]);
                     break;
                 }
                 case "check":
-                    if (Usable(Find(argument), out var box) is CheckBox checkBox)
-                        checkBox.IsChecked = !checkBox.IsChecked;
-                    else if (box != null)
-                        Print("refused: " + argument + " is not a check box");
+                    Use<CheckBox>(argument, "a check box", checkBox => checkBox.IsChecked = !checkBox.IsChecked);
                     break;
                 case "toggle":
-                    if (Usable(Find(argument), out var item) is Switch toggle)
-                        toggle.IsToggled = !toggle.IsToggled;
-                    else if (item != null)
-                        Print("refused: " + argument + " is not a switch");
+                    Use<Switch>(argument, "a switch", toggle => toggle.IsToggled = !toggle.IsToggled);
                     break;
                 case "accept":
                 case "cancel":
@@ -327,18 +317,25 @@ namespace JamesBondFanQuiz.Host
             return found;
         }
 
-        object Usable(Item item, out Item found)
+        /// <summary>The item's element, or null (with a line saying why) when a finger can't use it.</summary>
+        object Usable(Item item)
         {
-            found = item;
-            if (item == null)
-                return null;
-            if (item.Target is Element element && Refusal(element) is string why)
+            if (item?.Target is Element element && Refusal(element) is string why)
             {
                 Print("refused: " + (item.Name ?? item.Text) + " is " + why);
-                found = null;
                 return null;
             }
-            return item.Target;
+            return item?.Target;
+        }
+
+        /// <summary>Acts on the named element when it is a usable T.</summary>
+        void Use<T>(string name, string what, Action<T> act) where T : class
+        {
+            var target = Usable(Find(name));
+            if (target is T typed)
+                act(typed);
+            else if (target != null)
+                Print("refused: " + name + " is not " + what);
         }
 
         void Tap(string nameOrText)
@@ -358,7 +355,7 @@ namespace JamesBondFanQuiz.Host
                         ((IMenuItemController)toolbarItem).Activate();
                     return;
             }
-            if (Usable(item, out _) is not Element target)
+            if (Usable(item) is not Element target)
                 return;
             if (target is Button button)
             {
@@ -373,12 +370,11 @@ namespace JamesBondFanQuiz.Host
                 Print("refused: " + nameOrText + " takes no tap");
                 return;
             }
+            // SendTapped is internal in MAUI: a finger's tap reaches it through the platform.
+            var sendTapped = typeof(TapGestureRecognizer).GetMethod("SendTapped", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+            var arguments = sendTapped.GetParameters().Select((p, i) => i == 0 ? view : p.HasDefaultValue ? p.DefaultValue : null).ToArray();
             foreach (var recognizer in view.GestureRecognizers.OfType<TapGestureRecognizer>())
-            {
-                var sendTapped = typeof(TapGestureRecognizer).GetMethod("SendTapped", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
-                var arguments = sendTapped.GetParameters().Select((p, i) => i == 0 ? view : p.HasDefaultValue ? p.DefaultValue : null).ToArray();
                 sendTapped.Invoke(recognizer, arguments);
-            }
         }
 
         // ---- the platform's services ----
