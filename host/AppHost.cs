@@ -388,12 +388,7 @@ namespace JamesBondFanQuiz.Host
             public void Set(bool online)
             {
                 NetworkAccess = online ? NetworkAccess.Internet : NetworkAccess.None;
-                // Each page that listens is told, even when an earlier one throws.
-                foreach (EventHandler<ConnectivityChangedEventArgs> handler in ConnectivityChanged?.GetInvocationList() ?? Array.Empty<Delegate>())
-                {
-                    try { handler(this, new ConnectivityChangedEventArgs(NetworkAccess, ConnectionProfiles)); }
-                    catch (Exception e) { Console.Error.WriteLine("error: " + e.Message); }
-                }
+                ConnectivityChanged?.Invoke(this, new ConnectivityChangedEventArgs(NetworkAccess, ConnectionProfiles));
             }
         }
 

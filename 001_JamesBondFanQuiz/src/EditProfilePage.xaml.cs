@@ -57,6 +57,13 @@ public partial class EditProfilePage : ContentPage
 		blnEnableFieldChangeCheck=true;
 	}
 
+	protected override void OnDisappearing()
+	{
+		base.OnDisappearing();
+
+		Connectivity.ConnectivityChanged -= (Connectivity_ConnectivityChanged);
+	}
+
 	async void CheckConnection()
 	{
 		if (MainPage.objNetConnection.CheckNetConnection() == true)

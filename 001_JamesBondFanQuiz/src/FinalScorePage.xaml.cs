@@ -123,8 +123,6 @@ public partial class FinalScorePage : ContentPage
 
     protected override void OnAppearing()
     {
-        // The handler is added on every appearance, and no removal is shown, so returning to this
-        // page adds duplicate subscriptions.
         Connectivity.ConnectivityChanged += Connectivity_ConnectivityChanged;
 
         // The flag keeps CheckConnection from running inside itself. CheckConnection is async void
@@ -230,6 +228,13 @@ public partial class FinalScorePage : ContentPage
             imgTabD.Source = "headtoheadselected.svg";
         }
 
+    }
+
+    protected override void OnDisappearing()
+    {
+        base.OnDisappearing();
+
+        Connectivity.ConnectivityChanged -= Connectivity_ConnectivityChanged;
     }
 
     /// <summary>

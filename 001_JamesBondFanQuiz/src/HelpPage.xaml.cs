@@ -36,9 +36,15 @@ public partial class HelpPage : ContentPage
             CrossMauiMTAdmob.Current.UserPersonalizedAds = false;
         }
 
-        // Re-checks the purchase and ad state whenever connectivity changes. The handler is added
-        // on every appearance and never removed here, so it can run more than once per change.
+        // Re-checks the purchase and ad state whenever connectivity changes.
         Microsoft.Maui.Networking.Connectivity.ConnectivityChanged += Connectivity_ConnectivityChanged;
+    }
+
+    protected override void OnDisappearing()
+    {
+        base.OnDisappearing();
+
+        Microsoft.Maui.Networking.Connectivity.ConnectivityChanged -= Connectivity_ConnectivityChanged;
     }
 
     private void CheckConnection()

@@ -442,6 +442,13 @@ namespace JamesBondFanQuiz
             CheckAndSetConnectionDependentItems();
         }
 
+        protected override void OnDisappearing()
+        {
+            base.OnDisappearing();
+
+            Connectivity.ConnectivityChanged -= Connectivity_ConnectivityChanged;
+        }
+
         /// <summary>
         /// The timer is one-shot (AutoReset false), fires after 5 s, and raises Elapsed off the UI
         /// thread.

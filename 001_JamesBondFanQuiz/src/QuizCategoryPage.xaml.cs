@@ -34,7 +34,6 @@ public partial class QuizCategoryPage : ContentPage
     {
         base.OnAppearing();
 
-        // The handler is attached on every appearance, and this page never detaches it.
         Connectivity.ConnectivityChanged += Connectivity_ConnectivityChanged;
         // This updates the offline label before any network call, so the status shows even when no
         // categories are fetched.
@@ -45,6 +44,13 @@ public partial class QuizCategoryPage : ContentPage
         {
             await GetCategories();
         }
+    }
+
+    protected override void OnDisappearing()
+    {
+        base.OnDisappearing();
+
+        Connectivity.ConnectivityChanged -= Connectivity_ConnectivityChanged;
     }
 
     /// <summary>

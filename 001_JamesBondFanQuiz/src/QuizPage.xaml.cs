@@ -52,11 +52,16 @@ public partial class QuizPage : ContentPage
     {
         base.OnAppearing();
 
-        // Subscribed on each appearance with no matching unsubscribe shown, so the handler can be
-        // attached more than once.
         Connectivity.ConnectivityChanged += Connectivity_ConnectivityChanged;
         CheckConnection();
         CheckAndSetConnectionDependentItems();
+    }
+
+    protected override void OnDisappearing()
+    {
+        base.OnDisappearing();
+
+        Connectivity.ConnectivityChanged -= Connectivity_ConnectivityChanged;
     }
 
     private int count = 16;

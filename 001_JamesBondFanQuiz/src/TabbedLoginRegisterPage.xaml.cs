@@ -34,6 +34,13 @@ public partial class TabbedLoginRegisterPage : TabbedPage
       ChkLoginRememberLoginDetails.IsChecked = true;
     }
   }
+
+  protected override void OnDisappearing()
+  {
+    base.OnDisappearing();
+
+    Connectivity.ConnectivityChanged -= Connectivity_ConnectivityChanged;
+  }
 private async void BtnSubmitLogin_Clicked(object sender, EventArgs e)
     {
       string strMessage = "";

@@ -216,6 +216,8 @@ namespace JamesBondFanQuiz.Tests
             Assert.DoesNotContain("lblConnection", online);
             Assert.Contains("button btnFanQuiz: Fan Quiz", online);
             Assert.DoesNotContain("btnFanQuiz: Fan Quiz (", online);
+            // The login page is closed now and no longer answers the connection's changes.
+            Assert.DoesNotContain("error:", app.Do("offline", "online"));
         }
     }
 }
