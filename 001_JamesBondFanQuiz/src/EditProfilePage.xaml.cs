@@ -301,7 +301,7 @@ public partial class EditProfilePage : ContentPage
 					if (chkRememberLoginDetails.IsChecked == true)
 					{
 						remember="1";
-						onlinePass=txtNewPassword.Text;
+						onlinePass=string.IsNullOrWhiteSpace(txtNewPassword.Text) ? txtOldPassword.Text : txtNewPassword.Text;
 					}
 
 					string strQuery = "update UserAccount set DisplayName=?, Email=?, Remember=" + remember

@@ -80,7 +80,9 @@ namespace JamesBondFanQuiz.Tests
             Assert.Contains("label LblStreakFreezeFooter: 2", home);
             // Its purchases came with the login.
             Assert.Contains("label: 3 streak freeze days", app.Do("tap TbiProfile", "tap TbiPurchases", "show"));
-            var again = app.Do("back", "back", "tap TbiLogin", "tap TbiLogin", "show");
+            // Changing only the display name keeps the remembered password.
+            Assert.Contains("alert: Account Details Updated", app.Do("back", "type txtDisplayName Bond", "type txtOldPassword " + AgentPassword, "tap btnSubmitProfileUpdate"));
+            var again = app.Do("accept", "back", "tap TbiLogin", "tap TbiLogin", "show");
             Assert.Contains("entry TxtLoginEmail: " + Agent, again);
             Assert.Contains("entry TxtLoginPassword: " + AgentPassword, again);
             Assert.Contains("checkbox ChkLoginRememberLoginDetails: [x]", again);
