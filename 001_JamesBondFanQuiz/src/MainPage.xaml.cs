@@ -88,47 +88,65 @@ namespace JamesBondFanQuiz
             // "0" means refused with the message shown.
             CrossMauiMTAdmob.Current.OnUserEarnedReward += async (s, args) =>
             {
-                if (strRewardKey != "practise")
+                try
                 {
-                    var strURL = strWebsite + "check-reward-granted.php?session=" + objUser.SessionID + "&reward=" + strRewardKey + "";
-                    var strResponseMessage = await client.GetStringAsync(strURL);
-
-                    if (strResponseMessage != "")
+                    if (strRewardKey != "practise")
                     {
-                        char[] strCommaSeparator = { ',' };
-                        var strStatus = strResponseMessage.Split(strCommaSeparator).ToList();
-                        if (strStatus[0] == "0")
+                        var strURL = strWebsite + "check-reward-granted.php?session=" + objUser.SessionID + "&reward=" + strRewardKey + "";
+                        var strResponseMessage = await client.GetStringAsync(strURL);
+
+                        if (strResponseMessage != "")
                         {
-                            await DisplayAlert("Error", strStatus[1], "OK");
-                        }
-                        else
-                        {
-                            // The reward is always exactly one sovereign. The account lives in the
-                            // single row Id=1.
-                            objUser.Coins += 1;
-
-                            using (SQLiteConnection conn = new SQLiteConnection(strDBCompletePath))
+                            char[] strCommaSeparator = { ',' };
+                            var strStatus = strResponseMessage.Split(strCommaSeparator).ToList();
+                            if (strStatus[0] == "0")
                             {
-                                conn.CreateTable<UserAccount>();
-
-                                conn.Query<UserAccount>("update UserAccount set Coins = " + objUser.Coins + " where Id=1");
+                                await DisplayAlert("Error", strStatus[1], "OK");
                             }
-
-
-                            // On MainPage the whole menu is redrawn. On the other two pages only
-                            // the coin label held by this page is updated.
-                            if (Navigation.NavigationStack.LastOrDefault() is MainPage)
+                            else
                             {
-                                ShowLoggedInMenu(true);
+                                // The reward is always exactly one sovereign. The account lives in the
+                                // single row Id=1.
+                                objUser.Coins += 1;
+
+                                using (SQLiteConnection conn = new SQLiteConnection(strDBCompletePath))
+                                {
+                                    conn.CreateTable<UserAccount>();
+
+                                    conn.Query<UserAccount>("update UserAccount set Coins = " + objUser.Coins + " where Id=1");
+                                }
+
+
+                                // On MainPage the whole menu is redrawn. On the other two pages only
+                                // the coin label held by this page is updated.
+                                if (Navigation.NavigationStack.LastOrDefault() is MainPage)
+                                {
+                                    ShowLoggedInMenu(true);
+                                }
+                                else if (Navigation.NavigationStack.LastOrDefault() is FinalScorePage ||
+                                Navigation.NavigationStack.LastOrDefault() is QuizCategoryPage)
+                                {
+                                    LblCoins.Text = "Gold Sovereigns: " + objUser.Coins;
+                                }
+                                await DisplayAlert("Reward Earned", "1 Gold Sovereign Earned", "OK");
                             }
-                            else if (Navigation.NavigationStack.LastOrDefault() is FinalScorePage ||
-                            Navigation.NavigationStack.LastOrDefault() is QuizCategoryPage)
-                            {
-                                LblCoins.Text = "Gold Sovereigns: " + objUser.Coins;
-                            }
-                            await DisplayAlert("Reward Earned", "1 Gold Sovereign Earned", "OK");
                         }
                     }
+                }
+                catch (IOException ioEx)
+                {
+                    _ = ioEx;
+                    await DisplayAlert("No Connection", "You are offline. Please retry when you have an Internet connection.", "OK");
+                }
+                catch (WebException webEx)
+                {
+                    _ = webEx;
+                    await DisplayAlert("No Connection", "You are offline. Please retry when you have an Internet connection.", "OK");
+                }
+                catch (Exception e2)
+                {
+                    _ = e2;
+                    await DisplayAlert("Error", "There was an unknown error.", "OK");
                 }
                 // The SuperFan grey state is reapplied because the ad flow may have recoloured the
                 // buttons.
@@ -455,6 +473,7 @@ namespace JamesBondFanQuiz
         /// </summary>
         void StartAdTimeout()
         {
+            StopAdTimeout();
             adTimer = new System.Timers.Timer(5000); // 5000 ms = 5 seconds
             adTimer.Elapsed += OnAdTimeout;
             adTimer.AutoReset = false;
@@ -1223,6 +1242,8 @@ namespace JamesBondFanQuiz
             }
             else
             {
+                // No ad follows, so nothing else would clear the flag.
+                blnFanQuizButtonClicked = false;
                 await Navigation.PushAsync(new QuizPage(1, 0, 0, false, false));
             }
 
@@ -1421,6 +1442,8 @@ namespace JamesBondFanQuiz
                         if (strStatus[0] == "0")
                         {
                             await DisplayAlert("Error", strStatus[1], "OK");
+                            BtnUseStreakFreeze.InputTransparent = false;
+                            BtnUseStreakFreeze.BackgroundColor = Colors.White;
                         }
                         else if (strStatus[0] == "1")
                         {

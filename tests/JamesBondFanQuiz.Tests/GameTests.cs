@@ -175,13 +175,16 @@ namespace JamesBondFanQuiz.Tests
             {
                 home = app.Home;
                 app.AcceptAdsAndLogin(Agent, AgentPassword);
+                // A Fan Quiz left at once leaves the Watch Ad button working after its ad.
+                app.Do("tap btnFanQuiz", "back");
                 Assert.Contains("alert: Reward Earned | 1 Gold Sovereign Earned", app.Do("tap ImgTab2", "tap BtnWatchAd"));
-                Assert.Contains("label LblCoins: Gold Sovereigns: 31", app.Do("accept", "show"));
+                Assert.Contains("alert: Reward Earned", app.Do("accept", "tap BtnWatchAd"));
+                Assert.Contains("label LblCoins: Gold Sovereigns: 32", app.Do("accept", "show"));
                 Assert.Contains("alert: Reward Earned", app.Do("tap ImgCoinsFooter", "accept"));
-                Assert.Contains("label LblCoinsFooter: 32", app.Do("accept", "show"));
+                Assert.Contains("label LblCoinsFooter: 33", app.Do("accept", "show"));
             }
             using var again = new App(server, home);
-            Assert.Contains("label LblCoinsFooter: 32", again.Do("show"));
+            Assert.Contains("label LblCoinsFooter: 33", again.Do("show"));
         }
 
         [Fact]
