@@ -85,6 +85,7 @@ public partial class PurchasesPage : ContentPage
             else
             {
                 // A placeholder row shows the note through the same item template.
+                Purchases.Clear();
                 Purchase objp = new Purchase();
                 objp.ProductID = "You have not made any purchases yet";
                 objp.PurchaseState = "";
@@ -107,7 +108,9 @@ public partial class PurchasesPage : ContentPage
             {
                 using var db = new SQLiteConnection(MainPage.strDBCompletePath);
                 // Dropping and recreating the table means rows removed on the server also
-                // disappear locally.
+                // disappear locally. It is one transaction, so a reply that fails to parse leaves
+                // the saved rows as they were.
+                db.BeginTransaction();
                 db.DropTable<Purchase>();
                 db.CreateTable<Purchase>();
 
@@ -127,6 +130,7 @@ public partial class PurchasesPage : ContentPage
                     objPurchase.Token = InnerDetails[4];
                     db.Insert(objPurchase);
                 }
+                db.Commit();
             }
 
         }

@@ -170,6 +170,7 @@ private async void BtnSubmitLogin_Clicked(object sender, EventArgs e)
     {
       try
       {
+        client.DefaultRequestHeaders.Remove("User-Agent");
         client.DefaultRequestHeaders.Add("User-Agent", MainPage.strUserAgent);
         string strResult = await client.GetStringAsync(MainPage.strWebsite + "request-password-reset.php?email=" + Uri.EscapeDataString(TxtLoginEmail.Text));
         List<string> listResult = strResult.Split(",").ToList();
@@ -396,6 +397,8 @@ private async void BtnSubmitLogin_Clicked(object sender, EventArgs e)
           // Open SQLite connection and overwrite local database with the cloud results
           using (var db = new SQLite.SQLiteConnection(MainPage.strDBCompletePath))
           {
+            // One transaction, so a reply that fails to parse leaves the saved rows as they were
+            db.BeginTransaction();
             db.DropTable<Purchase>();
             db.CreateTable<Purchase>();
             List<string> objFields = new List<string>();
@@ -411,6 +414,7 @@ private async void BtnSubmitLogin_Clicked(object sender, EventArgs e)
               objPurchase.Token = objFields[4];
               db.Insert(objPurchase);
             }
+            db.Commit();
           }
         }
         // Else either user has not purchased ad removal, or a cloud error has occurred so no changes are made

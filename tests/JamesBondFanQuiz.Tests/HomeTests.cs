@@ -157,12 +157,22 @@ namespace JamesBondFanQuiz.Tests
         }
 
         [Fact]
-        public void PurchasesListsNoneForANewAccount()
+        public void PurchasesAreListedAndKeptWhenTheServerFails()
         {
             using var server = new Server();
+            using (var recruit = new App(server))
+            {
+                recruit.AcceptAdsAndLogin("recruit@example.com", "Recruit007");
+                Assert.Contains("label: You have not made any purchases yet", recruit.Do("tap TbiProfile", "tap TbiPurchases", "show"));
+            }
+            var port = server.Port;
             using var app = new App(server);
-            app.AcceptAdsAndLogin("recruit@example.com", "Recruit007");
-            Assert.Contains("label: You have not made any purchases yet", app.Do("tap TbiProfile", "tap TbiPurchases", "show"));
+            app.AcceptAdsAndLogin(Agent, AgentPassword);
+            // The server loses its sessions: the purchases saved at login stay listed.
+            server.Dispose();
+            using var restarted = new Server(port);
+            Assert.Contains("alert: Error", app.Do("tap TbiProfile", "tap TbiPurchases"));
+            Assert.Contains("label: 3 streak freeze days", app.Do("accept", "show"));
         }
 
         [Fact]
