@@ -26,13 +26,6 @@ public partial class FinalScorePage : ContentPage
     {
         InitializeComponent();
 
-        // This handler is added each time a page is built, and nothing shown here removes it.
-        // After several result pages, one loaded interstitial fires every handler that was added.
-        Plugin.MauiMTAdmob.CrossMauiMTAdmob.Current.OnInterstitialLoaded += (s, args) =>
-        {
-            Plugin.MauiMTAdmob.CrossMauiMTAdmob.Current.ShowInterstitial();
-        };
-
         strScore = score.ToString();
 
         LblScore.Text = strScore;
@@ -74,6 +67,7 @@ public partial class FinalScorePage : ContentPage
     /// </summary>
     private void StartAdTimeout()
     {
+        StopAdTimeout();
         // Start a timer that will trigger after 5 seconds
         adTimer = new System.Timers.Timer(5000);
         adTimer.Elapsed += OnAdTimeout;
@@ -124,6 +118,7 @@ public partial class FinalScorePage : ContentPage
     protected override void OnAppearing()
     {
         Connectivity.ConnectivityChanged += Connectivity_ConnectivityChanged;
+        Plugin.MauiMTAdmob.CrossMauiMTAdmob.Current.OnInterstitialLoaded += OnInterstitialLoaded;
 
         // The flag keeps CheckConnection from running inside itself. CheckConnection is async void
         // and sets and clears the flag itself, so clearing it here only affects the part that runs
@@ -235,6 +230,15 @@ public partial class FinalScorePage : ContentPage
         base.OnDisappearing();
 
         Connectivity.ConnectivityChanged -= Connectivity_ConnectivityChanged;
+        Plugin.MauiMTAdmob.CrossMauiMTAdmob.Current.OnInterstitialLoaded -= OnInterstitialLoaded;
+    }
+
+    /// <summary>
+    /// Only the page on show answers a loaded interstitial, so it is shown once.
+    /// </summary>
+    private void OnInterstitialLoaded(object? sender, EventArgs args)
+    {
+        Plugin.MauiMTAdmob.CrossMauiMTAdmob.Current.ShowInterstitial();
     }
 
     /// <summary>

@@ -67,7 +67,8 @@ public partial class QuizCategoryPage : ContentPage
     private void StartAdTimeout()
     {
         // This is a one-shot 5000 ms timer. If no ad callback reaches RefreshUIAfterAdCall in that
-        // time, the Watch Ad button is re-enabled anyway.
+        // time, the Watch Ad button is re-enabled anyway. A timer still pending is stopped first.
+        StopAdTimeout();
         adTimer = new System.Timers.Timer(5000);
         adTimer.Elapsed += OnAdTimeout;
         adTimer.AutoReset = false;

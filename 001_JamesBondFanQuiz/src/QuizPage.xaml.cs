@@ -32,6 +32,7 @@ public partial class QuizPage : ContentPage
     private string strChallengeKey = "";
     private string strOtherPlayer = "";
     private string strCoinToken = "";
+    private bool blnGettingQuestions = false;
 
     public QuizPage(int difficulty, int category = 0, int league = 0, bool categoryCompleted = false, bool headToHead = false, string coinToken = "")
     {
@@ -64,13 +65,25 @@ public partial class QuizPage : ContentPage
         Connectivity.ConnectivityChanged -= Connectivity_ConnectivityChanged;
     }
 
+    protected override void OnNavigatedFrom(NavigatedFromEventArgs args)
+    {
+        base.OnNavigatedFrom(args);
+
+        // A quiz left before its end takes its timer with it.
+        if (args.NavigationType == NavigationType.Pop)
+        {
+            returnValue = false;
+        }
+    }
+
     private int count = 16;
     private bool returnValue = true;
 
     /// <summary>
     /// Ticks once a second on the UI thread for the page's whole life. Ticks do nothing until
     /// questions are loaded, after the user answers, or once count reaches zero. The timer stops
-    /// only when returnValue is false, which EndQuestion sets after the tenth question.
+    /// when returnValue is false, which EndQuestion sets after the tenth question and
+    /// OnNavigatedFrom sets when the quiz is left.
     /// </summary>
     private void StartTimer()
     {
@@ -481,11 +494,14 @@ public partial class QuizPage : ContentPage
 
     private async void CheckAndSetConnectionDependentItems()
     {
-        // Runs on every appearance and every connectivity change. The empty-list check keeps
-        // questions from being fetched twice, so reconnecting mid-quiz does not reload them.
-        if ((lstChosenQuestions.Count() < 1) && (MainPage.objNetConnection.CheckNetConnection() == true))
+        // Runs on every appearance and every connectivity change. The empty-list check and the
+        // fetch in progress keep questions from being fetched twice, so reconnecting mid-quiz does
+        // not reload them.
+        if ((lstChosenQuestions.Count() < 1) && (blnGettingQuestions == false) && (MainPage.objNetConnection.CheckNetConnection() == true))
         {
+            blnGettingQuestions = true;
             await GetQuestions();
+            blnGettingQuestions = false;
 
             // The first question is shown only if parsing produced at least one question.
             // Otherwise the timer never starts counting.

@@ -36,6 +36,12 @@ namespace JamesBondFanQuiz
             }
         }
 
+        protected override void OnDisappearing()
+        {
+            base.OnDisappearing();
+            Connectivity.ConnectivityChanged -= Connectivity_ConnectivityChanged;
+        }
+
         private void CheckConnection()
         {
             if(MainPage.objNetConnection.CheckNetConnection()==true)

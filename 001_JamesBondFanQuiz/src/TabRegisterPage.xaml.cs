@@ -23,6 +23,12 @@ namespace JamesBondFanQuiz
             CheckConnection();
         }
 
+        protected override void OnDisappearing()
+        {
+            base.OnDisappearing();
+            Connectivity.ConnectivityChanged -= Connectivity_ConnectivityChanged;
+        }
+
         private void CheckConnection()
         {
             if (MainPage.objNetConnection.CheckNetConnection())

@@ -13,14 +13,9 @@ namespace JamesBondFanQuiz.Models
 
         public Answer(ulong answerPK = 0)
         {
-            // A ulong is never below 0, so this test is true only for 0, and only then are the
-            // text and flag initialised.
-            if (answerPK <= 0)
-            {
-                AnswerText = "";
-                CorrectAnswer = false;
-            }
-
+            AnswerPK = answerPK;
+            AnswerText = "";
+            CorrectAnswer = false;
         }
         public ulong AnswerPK
         {

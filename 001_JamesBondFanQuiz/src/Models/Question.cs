@@ -18,16 +18,11 @@ namespace JamesBondFanQuiz.Models
 
         public Question(ulong questionPK = 0)
         {
-            if (questionPK <= 0)
-            {
-                QuestionPK = 0;
-                QuestionText = "";
-                SelectedAnswer = -1;
-                ExplanationText = "";
-                UserAnswerPK = 0;
-
-            }
-
+            QuestionPK = questionPK;
+            QuestionText = "";
+            SelectedAnswer = -1;
+            ExplanationText = "";
+            UserAnswerPK = 0;
         }
         /// <summary>
         /// Compares by AnswerPK, so ResetAnswerPKs must run first or choices sharing a key count as
