@@ -34,11 +34,11 @@ public partial class PurchasesPage : ContentPage
             db.CreateTable<Purchase>();
             var p = db.Query<Purchase>("select * from Purchase order by PurchaseDate desc");
 
+            // Cleared here so a page shown again does not list the same rows twice.
+            Purchases.Clear();
+
             if (p.Count() > 0)
             {
-                // Cleared here so a page shown again does not list the same rows twice.
-                Purchases.Clear();
-
                 foreach (Purchase purchase in p)
                 {
                     string strPP = purchase.ProductID.ToString();
@@ -85,7 +85,6 @@ public partial class PurchasesPage : ContentPage
             else
             {
                 // A placeholder row shows the note through the same item template.
-                Purchases.Clear();
                 Purchase objp = new Purchase();
                 objp.ProductID = "You have not made any purchases yet";
                 objp.PurchaseState = "";
