@@ -313,15 +313,15 @@ public partial class EditProfilePage : ContentPage
 				}
 			}
 		}
-		catch (System.IO.IOException ErrorMessage)
+		catch (System.IO.IOException)
 		{
 			await DisplayAlert("No Connection", "You are offline. Please retry when you have an Internet connection.", "OK");
 		}
-		catch (WebException ErrorMessage)
+		catch (WebException)
 		{
 			await DisplayAlert("No Connection","You are offline. Please retry when you have an Internet connection.","OK");
 		}
-		catch (Exception ErrorMessage)
+		catch (Exception)
 		{
 			await DisplayAlert("Error","There was an error connecting to the server.","OK");
 		}

@@ -672,15 +672,15 @@ public partial class FinalScorePage : ContentPage
 
             }
         }
-        catch (IOException b)
+        catch (IOException)
         {
             await DisplayAlert("No Connection", "You are offline. To submit your score, please retry when you have an Internet connection.", "OK");
         }
-        catch (System.Net.WebException a)
+        catch (System.Net.WebException)
         {
             await DisplayAlert("No Connection", "You are offline. To submit your score, please retry when you have an Internet connection.", "OK");
         }
-        catch (Exception b)
+        catch (Exception)
         {
             await DisplayAlert("Error", "There was an unknown error.", "OK");
         }
@@ -1004,17 +1004,17 @@ public partial class FinalScorePage : ContentPage
                 return false;
             }
         }
-        catch (IOException a)
+        catch (IOException)
         {
             await DisplayAlert("No Connection", "You are offline. Please retry when you have an Internet connection.", "OK");
             return false;
         }
-        catch (System.Net.WebException a)
+        catch (System.Net.WebException)
         {
             await DisplayAlert("No Connection", "You are offline. Please retry when you have an Internet connection.", "OK");
             return false;
         }
-        catch (Exception c)
+        catch (Exception)
         {
             await DisplayAlert("Error", "There was an unknown error.", "OK");
             return false;
@@ -1079,19 +1079,19 @@ public partial class FinalScorePage : ContentPage
                 Plugin.MauiMTAdmob.CrossMauiMTAdmob.Current.LoadRewarded(MainPage.strRewardedAdID, null);
             }
         }
-        catch (IOException a)
+        catch (IOException)
         {
             EnableWatchAdButton(true);
             await DisplayAlert("No Connection", "You are offline. Please retry when you have an Internet connection.", "OK");
 
         }
-        catch (System.Net.WebException b)
+        catch (System.Net.WebException)
         {
             EnableWatchAdButton(true);
             await DisplayAlert("No Connection", "You are offline. Please retry when you have an Internet connection.", "OK");
 
         }
-        catch (Exception c)
+        catch (Exception)
         {
             EnableWatchAdButton(true);
             await DisplayAlert("Error", "There was an unknown error.", "OK");

@@ -133,19 +133,16 @@ namespace JamesBondFanQuiz
                         }
                     }
                 }
-                catch (IOException ioEx)
+                catch (IOException)
                 {
-                    _ = ioEx;
                     await DisplayAlert("No Connection", "You are offline. Please retry when you have an Internet connection.", "OK");
                 }
-                catch (WebException webEx)
+                catch (WebException)
                 {
-                    _ = webEx;
                     await DisplayAlert("No Connection", "You are offline. Please retry when you have an Internet connection.", "OK");
                 }
-                catch (Exception e2)
+                catch (Exception)
                 {
-                    _ = e2;
                     await DisplayAlert("Error", "There was an unknown error.", "OK");
                 }
                 // The SuperFan grey state is reapplied because the ad flow may have recoloured the
@@ -1321,19 +1318,16 @@ namespace JamesBondFanQuiz
                     }
                 }
             }
-            catch (IOException ioEx)
+            catch (IOException)
             {
-                _ = ioEx;
                 await DisplayAlert("No Connection", "You are offline. Please retry when you have an Internet connection.", "OK");
             }
-            catch (WebException webEx)
+            catch (WebException)
             {
-                _ = webEx;
                 await DisplayAlert("No Connection", "You are offline. Please retry when you have an Internet connection.", "OK");
             }
-            catch (Exception e2)
+            catch (Exception)
             {
-                _ = e2;
                 await DisplayAlert("Error", "There was an unknown error.", "OK");
             }
         }
@@ -1392,21 +1386,18 @@ namespace JamesBondFanQuiz
                     CrossMauiMTAdmob.Current.LoadRewarded(strRewardedAdID, null);
                 }
             }
-            catch (IOException ioEx)
+            catch (IOException)
             {
-                _ = ioEx;
                 EnableWatchAdButton(true);
                 await DisplayAlert("No Connection", "You are offline. Please retry when you have an Internet connection.", "OK");
             }
-            catch (WebException webEx)
+            catch (WebException)
             {
-                _ = webEx;
                 EnableWatchAdButton(true);
                 await DisplayAlert("No Connection", "You are offline. Please retry when you have an Internet connection.", "OK");
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                _ = e;
                 EnableWatchAdButton(true);
                 await DisplayAlert("Error", "There was an unknown error.", "OK");
             }
@@ -1475,9 +1466,8 @@ namespace JamesBondFanQuiz
                         BtnUseStreakFreeze.BackgroundColor = Colors.White;
                     }
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
-                    _ = e;
                     await DisplayAlert("Error", "No response from server, please try again. ", "OK");
                     BtnUseStreakFreeze.InputTransparent = false;
                     BtnUseStreakFreeze.BackgroundColor = Colors.White;
@@ -1700,21 +1690,18 @@ namespace JamesBondFanQuiz
                     return false;
                 }
             }
-            catch (IOException ioEx)
+            catch (IOException)
             {
-                _ = ioEx;
                 await DisplayAlert("No Connection", "You are offline. Please retry when you have an Internet connection.", "OK");
                 return false;
             }
-            catch (WebException webEx)
+            catch (WebException)
             {
-                _ = webEx;
                 await DisplayAlert("No Connection", "You are offline. Please retry when you have an Internet connection.", "OK");
                 return false;
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                _ = e;
                 await DisplayAlert("Error", "There was an unknown error.", "OK");
                 return false;
             }
