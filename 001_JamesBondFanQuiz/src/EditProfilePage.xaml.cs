@@ -277,8 +277,8 @@ public partial class EditProfilePage : ContentPage
 
 		try
 		{
-			var reqQuestions = MainPage.strWebsite + "update-account-details.php?&email=" + Uri.EscapeDataString(txtEmail.Text ?? "") + "&opassword=" + Uri.EscapeDataString(txtOldPassword.Text ?? "") + "&npassword=" + Uri.EscapeDataString(txtNewPassword.Text ?? "") + "&displayname=" + Uri.EscapeDataString(txtDisplayName.Text ?? "") + "&session=" + lstUsers[0].SessionID + "&newsletter=" + strSendNewsLetter;
-			string response = await client.GetStringAsync(reqQuestions);
+			var strURL = MainPage.strWebsite + "update-account-details.php?&email=" + Uri.EscapeDataString(txtEmail.Text ?? "") + "&opassword=" + Uri.EscapeDataString(txtOldPassword.Text ?? "") + "&npassword=" + Uri.EscapeDataString(txtNewPassword.Text ?? "") + "&displayname=" + Uri.EscapeDataString(txtDisplayName.Text ?? "") + "&session=" + lstUsers[0].SessionID + "&newsletter=" + strSendNewsLetter;
+			string response = await client.GetStringAsync(strURL);
 
 			string[] delim = { "<fieldend>" };
 			List<string> lstResults = response.Split(delim, StringSplitOptions.None).ToList();

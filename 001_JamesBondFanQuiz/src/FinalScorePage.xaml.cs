@@ -534,14 +534,14 @@ public partial class FinalScorePage : ContentPage
 
                     string strHeadToHeadMsg = "";
                     // A duel field of "0" means no head-to-head attempt. Any other value is split
-                    // on the literal "<field>" marker, not on underscores.
+                    // on the literal "<field>" marker.
                     string challengeResponse = strServerResponseList[9];
 
                     if (challengeResponse != "0") //There was a head to head quiz attempt
                     {
-                        string[] strUnderscoreSeparator = new string[] { "<field>" };
-                        var challengeReponseList = challengeResponse.Split(strUnderscoreSeparator, StringSplitOptions.None).ToList();
-                        string qualifier = challengeReponseList[0];
+                        string[] strFieldSeparator = new string[] { "<field>" };
+                        var challengeResponseList = challengeResponse.Split(strFieldSeparator, StringSplitOptions.None).ToList();
+                        string qualifier = challengeResponseList[0];
                         // Only qualifier "2" carries a finished duel with a won flag, the
                         // opponent's name and the opponent's score. Any other qualifier is shown
                         // as still pending.
@@ -551,9 +551,9 @@ public partial class FinalScorePage : ContentPage
                         }
                         else //Challenge is complete - you were challenged
                         {
-                            string wonString = challengeReponseList[1];
-                            string challengerName = challengeReponseList[2];
-                            string scoreString = challengeReponseList[3];
+                            string wonString = challengeResponseList[1];
+                            string challengerName = challengeResponseList[2];
+                            string scoreString = challengeResponseList[3];
                             // The won flag is read from the server: "1" means the other player
                             // won, "2" means this player won, and anything else is a draw. In
                             // every case this player's score comes from field 7.
@@ -1055,13 +1055,13 @@ public partial class FinalScorePage : ContentPage
                         // server can credit the coin. Without a key, no ad is loaded.
                         if (MainPage.strRewardKey.Length > 0)
                         {
-                            Plugin.MauiMTAdmob.Extra.MTRewardedAdOptions listCustomParameters = new Plugin.MauiMTAdmob.Extra.MTRewardedAdOptions
+                            Plugin.MauiMTAdmob.Extra.MTRewardedAdOptions options = new Plugin.MauiMTAdmob.Extra.MTRewardedAdOptions
                             {
                                 UserId = MainPage.objUser.SessionID,
                                 CustomData = MainPage.strRewardKey
                             };
 
-                            Plugin.MauiMTAdmob.CrossMauiMTAdmob.Current.LoadRewarded(MainPage.strRewardedAdID, listCustomParameters);
+                            Plugin.MauiMTAdmob.CrossMauiMTAdmob.Current.LoadRewarded(MainPage.strRewardedAdID, options);
                         }
                         else
                         {

@@ -603,7 +603,7 @@ namespace JamesBondFanQuiz
                 LblStreak.Text = "Daily Streak: " + objUser.Streak;
                 LblStreakFreezes.Text = "Streak Freezes: " + objUser.StreakFreezeRemaining;
 
-                var strPlayer = "days";
+                var strDays = "days";
                 // Streak tiers set the XP multipliers: 0-9 days x1/x2, 10-29 days x2/x3, 30+ days
                 // x3/x4 (Fan/SuperFan). Example: a streak of 7 gives "Play 3 more days", and a
                 // streak of 9 gives "1 more day".
@@ -611,10 +611,10 @@ namespace JamesBondFanQuiz
                 {
                     if ((10 - objUser.Streak) == 1)
                     {
-                        strPlayer = "day";
+                        strDays = "day";
                     }
 
-                    LblStreakMessage.Text = "<p>Play " + (10 - objUser.Streak) + " more " + strPlayer + "<br/>for correct answers to be worth:</p>Fan Quiz - 2 XP<br/>SuperFan Quiz - 3 XP";
+                    LblStreakMessage.Text = "<p>Play " + (10 - objUser.Streak) + " more " + strDays + "<br/>for correct answers to be worth:</p>Fan Quiz - 2 XP<br/>SuperFan Quiz - 3 XP";
                     lblFanQuizXP.Text = "x1 XP";
                     lblSuperFanQuizXP.Text = "x2 XP";
                     LblFanQuizLeagueXP.Text = "x1 XP";
@@ -626,12 +626,12 @@ namespace JamesBondFanQuiz
                     // message below.
                     if ((30 - objUser.Streak) == 1)
                     {
-                        strPlayer = "day";
+                        strDays = "day";
                     }
 
                     if (objUser.Streak < 30)
                     {
-                        LblStreakMessage.Text = "<p>Play " + (30 - objUser.Streak) + " more " + strPlayer + "<br/>for correct answers to be worth:</p>Fan Quiz - 3 XP<br/>SuperFan Quiz - 4 XP";
+                        LblStreakMessage.Text = "<p>Play " + (30 - objUser.Streak) + " more " + strDays + "<br/>for correct answers to be worth:</p>Fan Quiz - 3 XP<br/>SuperFan Quiz - 4 XP";
                         lblFanQuizXP.Text = "x2 XP";
                         lblSuperFanQuizXP.Text = "x3 XP";
                         LblFanQuizLeagueXP.Text = "x2 XP";
@@ -1172,14 +1172,14 @@ namespace JamesBondFanQuiz
             {
                 // An account saved without Remember is deleted outright. A remembered one keeps
                 // its row with all progress zeroed and logged out.
-                var blnUnvalidated = false;
+                var blnNotRemembered = false;
                 using (SQLiteConnection conn = new SQLiteConnection(strDBCompletePath))
                 {
                     conn.CreateTable<UserAccount>();
                     var lstUsers = conn.Query<UserAccount>("select * from UserAccount where Id=1 AND Remember=0");
                     if (lstUsers.Count() > 0)
                     {
-                        blnUnvalidated = true;
+                        blnNotRemembered = true;
                     }
                 }
 
@@ -1187,7 +1187,7 @@ namespace JamesBondFanQuiz
                 {
                     conn.CreateTable<UserAccount>();
 
-                    if (blnUnvalidated)
+                    if (blnNotRemembered)
                     {
                         conn.Query<UserAccount>("delete from UserAccount where Id=1");
                     }

@@ -59,8 +59,8 @@ namespace JamesBondFanQuiz
         {
             try
             {
-                string strPlayerDataURL = MainPage.strWebsite + "verify-prize.php?session=" + MainPage.objUser.SessionID + "&prize=" + strPrizeID;
-                var strResponse = await client.GetStringAsync(strPlayerDataURL);
+                string strURL = MainPage.strWebsite + "verify-prize.php?session=" + MainPage.objUser.SessionID + "&prize=" + strPrizeID;
+                var strResponse = await client.GetStringAsync(strURL);
 
                 // An empty reply changes nothing and shows nothing to the player.
                 if (strResponse != "")
@@ -120,8 +120,8 @@ namespace JamesBondFanQuiz
         {
             try
             {
-                string strPlayerDataURL = MainPage.strWebsite + "exchange-bullion.php?session=" + MainPage.objUser.SessionID;
-                var strResponse = await client.GetStringAsync(strPlayerDataURL);
+                string strURL = MainPage.strWebsite + "exchange-bullion.php?session=" + MainPage.objUser.SessionID;
+                var strResponse = await client.GetStringAsync(strURL);
 
                 if (strResponse != "")
                 {

@@ -72,17 +72,17 @@ public partial class QuizPage : ContentPage
         // A quiz left before its end takes its timer with it.
         if (args.NavigationType == NavigationType.Pop)
         {
-            returnValue = false;
+            blnTimerRunning = false;
         }
     }
 
     private int count = 16;
-    private bool returnValue = true;
+    private bool blnTimerRunning = true;
 
     /// <summary>
     /// Ticks once a second on the UI thread for the page's whole life. Ticks do nothing until
     /// questions are loaded, after the user answers, or once count reaches zero. The timer stops
-    /// when returnValue is false, which EndQuestion sets after the tenth question and
+    /// when blnTimerRunning is false, which EndQuestion sets after the tenth question and
     /// OnNavigatedFrom sets when the quiz is left.
     /// </summary>
     private void StartTimer()
@@ -143,7 +143,7 @@ public partial class QuizPage : ContentPage
                 }
             });
 
-            return returnValue;
+            return blnTimerRunning;
         });
     }
 
@@ -228,7 +228,7 @@ public partial class QuizPage : ContentPage
     {
         if (intCurrentQuestion >= 10)
         {
-            returnValue = false;
+            blnTimerRunning = false;
             LblNext.Text = "Show Score";
         }
         else

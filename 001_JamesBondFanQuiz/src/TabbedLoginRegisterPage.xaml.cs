@@ -273,14 +273,14 @@ private async void BtnSubmitLogin_Clicked(object sender, EventArgs e)
 
     private async Task SendRegistrationDetails()
     {
-      string blnSendNewsLetter = "0";
+      string strSendNewsLetter = "0";
       if (ChkSendNewsLetter.IsChecked == true)
       {
-        blnSendNewsLetter = "1";
+        strSendNewsLetter = "1";
       }
       try
       {
-        string strResult = await client.GetStringAsync(MainPage.strWebsite + "create_user.php?email=" + Uri.EscapeDataString(TxtRegisterEmail.Text) + "&password=" + Uri.EscapeDataString(TxtRegisterPassword.Text) + "&displayname=" + Uri.EscapeDataString(TxtRegisterDisplayName.Text) + "&newsletter=" + blnSendNewsLetter);
+        string strResult = await client.GetStringAsync(MainPage.strWebsite + "create_user.php?email=" + Uri.EscapeDataString(TxtRegisterEmail.Text) + "&password=" + Uri.EscapeDataString(TxtRegisterPassword.Text) + "&displayname=" + Uri.EscapeDataString(TxtRegisterDisplayName.Text) + "&newsletter=" + strSendNewsLetter);
         List<string> listResult = strResult.Split(",").ToList();
         // listResult[0]==1 indicated success etc
         if (listResult[0] != "1")
@@ -320,9 +320,9 @@ private async void BtnSubmitLogin_Clicked(object sender, EventArgs e)
           var db = new SQLite.SQLiteConnection(MainPage.strDBCompletePath);
           db.CreateTable<UserAccount>();
           db.Delete(objUser);
-          int j = db.Insert(objUser);
+          int intInserted = db.Insert(objUser);
           db.Close();
-          if (j > 0)
+          if (intInserted > 0)
           {
             await DisplayAlert("Account Created", "You are now logged in", "OK");
             Navigation.RemovePage(Navigation.NavigationStack[Navigation.NavigationStack.Count - 1]);
