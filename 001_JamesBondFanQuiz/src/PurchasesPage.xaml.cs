@@ -32,44 +32,44 @@ public partial class PurchasesPage : ContentPage
         using (var db = new SQLiteConnection(MainPage.strDBCompletePath))
         {
             db.CreateTable<Purchase>();
-            var p = db.Query<Purchase>("select * from Purchase order by PurchaseDate desc");
+            var lstPurchases = db.Query<Purchase>("select * from Purchase order by PurchaseDate desc");
 
             // Cleared here so a page shown again does not list the same rows twice.
             Purchases.Clear();
 
-            if (p.Count() > 0)
+            if (lstPurchases.Count() > 0)
             {
-                foreach (Purchase purchase in p)
+                foreach (Purchase purchase in lstPurchases)
                 {
-                    string strPP = purchase.ProductID.ToString();
-                    string strAdd2 = "";
+                    string strCount = purchase.ProductID;
+                    string strPlural = "";
                     string strFilterCategory = "";
 
                     // Take the last two characters of the product ID
-                    strPP = strPP[(strPP.Length - 2)..];
+                    strCount = strCount[(strCount.Length - 2)..];
 
                     // The ID suffix is treated as "_N" only for single-digit counts; a two-digit
                     // suffix has no underscore here and falls through to the category or league
                     // checks.
-                    if (strPP[..1] == "_")
+                    if (strCount[..1] == "_")
                     {
                         // Drop the leading underscore
-                        strPP = strPP[1..];
+                        strCount = strCount[1..];
 
                         // Throws if the character after the underscore is not a digit.
-                        if (Convert.ToInt16(strPP) > 1)
-                            strAdd2 = "s";
+                        if (Convert.ToInt16(strCount) > 1)
+                            strPlural = "s";
 
                         // Only a one-day freeze whose ID starts with "c" is excluded; every other
                         // "_N" ID has its ProductID replaced with readable text, e.g. "_3" becomes
                         // "3 streak freeze days".
-                        if (strPP == "1" && purchase.ProductID.ToString()[..1] == "c")
-                            strFilterCategory = strPP + " streak freeze day (sovereign exchange)";
+                        if (strCount == "1" && purchase.ProductID[..1] == "c")
+                            strFilterCategory = strCount + " streak freeze day (sovereign exchange)";
                         else
-                            purchase.ProductID = strPP + " streak freeze day" + strAdd2;
+                            purchase.ProductID = strCount + " streak freeze day" + strPlural;
                     }
 
-                    else if (purchase.ProductID.ToString().Split('_')[0] == "category")
+                    else if (purchase.ProductID.Split('_')[0] == "category")
                         strFilterCategory = "Category Quiz Entry";
 
                     else
@@ -85,10 +85,10 @@ public partial class PurchasesPage : ContentPage
             else
             {
                 // A placeholder row shows the note through the same item template.
-                Purchase objp = new Purchase();
-                objp.ProductID = "You have not made any purchases yet";
-                objp.PurchaseState = "";
-                purchases.Add(objp);
+                Purchase objNoPurchases = new Purchase();
+                objNoPurchases.ProductID = "You have not made any purchases yet";
+                objNoPurchases.PurchaseState = "";
+                purchases.Add(objNoPurchases);
             }
         }
     }
