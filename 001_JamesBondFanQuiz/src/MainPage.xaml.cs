@@ -315,15 +315,14 @@ namespace JamesBondFanQuiz
                     objUser.LoggedIn = lstUsers[0].LoggedIn;
                     objUser.Email = lstUsers[0].Email;
                     objUser.Remember = lstUsers[0].Remember;
-                    // Counters are widened to long when copied into the shared objUser.
-                    objUser.XP = Convert.ToInt64(lstUsers[0].XP);
-                    objUser.Streak = Convert.ToInt64(lstUsers[0].Streak);
+                    objUser.XP = lstUsers[0].XP;
+                    objUser.Streak = lstUsers[0].Streak;
                     objUser.StreakExpiryDateTime = lstUsers[0].StreakExpiryDateTime;
                     objUser.StreakFreezeRemaining = lstUsers[0].StreakFreezeRemaining;
                     objUser.DateStreakExpiredMessageShown = lstUsers[0].DateStreakExpiredMessageShown;
-                    objUser.Coins = Convert.ToInt64(lstUsers[0].Coins);
-                    objUser.PrizeTokens = Convert.ToInt64(lstUsers[0].PrizeTokens);
-                    objUser.Ingots = Convert.ToInt64(lstUsers[0].Ingots);
+                    objUser.Coins = lstUsers[0].Coins;
+                    objUser.PrizeTokens = lstUsers[0].PrizeTokens;
+                    objUser.Ingots = lstUsers[0].Ingots;
 
                     // A null LeagueEntryExpiryDateTime is normalised to "" and stored back, so the
                     // empty-string test in ShowLoggedInMenu covers accounts that never entered a

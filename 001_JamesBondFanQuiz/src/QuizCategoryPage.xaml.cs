@@ -312,15 +312,15 @@ public partial class QuizCategoryPage : ContentPage
                 // attempt.
                 arrayString = resultString.Split(arrayStringComma, StringSplitOptions.None);
 
-                if (arrayString.ToList()[0] == "0")
+                if (arrayString[0] == "0")
                 {
-                    await DisplayAlert("Error", arrayString.ToList()[1], "OK");
+                    await DisplayAlert("Error", arrayString[1], "OK");
                     return false;
                 }
                 else
                 {
-                    MainPage.objUser.Coins = Convert.ToInt64(arrayString.ToList()[1]);
-                    strCoinToken = arrayString.ToList()[2];
+                    MainPage.objUser.Coins = Convert.ToInt64(arrayString[1]);
+                    strCoinToken = arrayString[2];
 
                     using (var conn = new SQLite.SQLiteConnection(MainPage.strDBCompletePath, true))
                     {
@@ -379,10 +379,10 @@ public partial class QuizCategoryPage : ContentPage
                 var arrayStringComma = new[] { "," };
                 arrayString = resultString.Split(arrayStringComma, StringSplitOptions.None);
 
-                if (arrayString.ToList()[0] == "0")
+                if (arrayString[0] == "0")
                 {
 
-                    await DisplayAlert("Error", arrayString.ToList()[1], "OK");
+                    await DisplayAlert("Error", arrayString[1], "OK");
                     // The button is left disabled on a refusal. The ad timeout re-enables it after
                     // 5 seconds.
                     return;
@@ -391,7 +391,7 @@ public partial class QuizCategoryPage : ContentPage
                 {
                     // The reward key is stored on MainPage because the ad result is handled
                     // outside this page.
-                    MainPage.strRewardKey = arrayString.ToList()[1];
+                    MainPage.strRewardKey = arrayString[1];
 
                     if (MainPage.strRewardKey.Length > 0)
                     {

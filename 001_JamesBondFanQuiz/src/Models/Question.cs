@@ -67,7 +67,7 @@ namespace JamesBondFanQuiz.Models
             while (lstTempAnswers.Count < 4)
             {
                 // With more than four choices, only a random four are kept.
-                theChosenAnswer = AnswerChoices[Convert.ToInt32(randomNumber.Next(AnswerChoices.Count))];
+                theChosenAnswer = AnswerChoices[randomNumber.Next(AnswerChoices.Count)];
                 if (IsShuffledAnswerAlreadyChosen(theChosenAnswer) == false)
                 {
                     lstTempAnswers.Add(theChosenAnswer);
